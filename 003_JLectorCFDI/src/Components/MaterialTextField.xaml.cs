@@ -1,0 +1,7 @@
+namespace DraleFen.JLectorCfdi.UI.WPF.Components;
+
+public enum MaterialTextFieldVariant
+{
+	Filled,
+	Outlined
+}

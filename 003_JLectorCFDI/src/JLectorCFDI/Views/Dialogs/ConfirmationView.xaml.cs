@@ -1,0 +1,13 @@
+using System.Windows;
+using System.Windows.Controls;
+using DraleFen.JLectorCfdi.UI.WPF;
+
+namespace DraleFen.JLectorCfdi.UI.WPF.Views.Dialogs;
+
+public partial class ConfirmationView : UserControl
+{
+   public ConfirmationView()
+   {
+      InitializeComponent();
+   }
+}

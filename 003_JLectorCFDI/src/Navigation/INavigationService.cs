@@ -1,0 +1,6 @@
+namespace DraleFen.JLectorCfdi.UI.WPF.Navigation;
+
+public interface INavigationService
+{
+	Task NavigateAsync(string destination);
+}

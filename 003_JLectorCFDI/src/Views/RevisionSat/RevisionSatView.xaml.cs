@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace DraleFen.JLectorCfdi.UI.WPF.Views.RevisionSat;
+
+public partial class RevisionSatView : UserControl
+{
+    public RevisionSatView()
+    {
+        InitializeComponent();
+    }
+}

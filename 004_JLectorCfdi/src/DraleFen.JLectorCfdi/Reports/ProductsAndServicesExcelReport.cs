@@ -1,0 +1,9 @@
+using DraleFen.JLectorCfdi.Models;
+using OfficeOpenXml;
+
+namespace DraleFen.JLectorCfdi.Reports
+{
+    public class ProductsAndServicesExcelReport
+    {
+    }
+}

@@ -1,0 +1,4 @@
+namespace DraleFen.JLectorCfdi.Models;
+internal class ProductsAndServicesModel
+{
+}

@@ -1,0 +1,7 @@
+namespace DraleFen.JLectorCfdi.Models
+{
+    public class SubsidioAlEmpleo
+    {
+        public decimal SubsidioCausado { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace DraleFen.JLectorCfdi.Models;
+
+public interface ICfdiFormat
+{
+    ICfdiFormat ApplyFormat();
+}

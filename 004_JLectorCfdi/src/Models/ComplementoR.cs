@@ -1,0 +1,5 @@
+namespace DraleFen.JLectorCfdi.Models {
+	public class ComplementoR {
+		public ServiciosPlataformasTecnologicas ServiciosPlataformasTecnologicas { get; set; } = new ServiciosPlataformasTecnologicas();
+	}
+}
