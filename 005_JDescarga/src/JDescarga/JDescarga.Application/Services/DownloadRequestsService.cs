@@ -10,6 +10,7 @@ public static class DownloadRequestsService
 	{
 		using JLectorCfdiContext context = new();
 		return await context.DownloadRequests
+			.Include(d => d.DownloadPackages)
 			.Where(d => d.ApplicantRfc == applicantRfc)
 			.ToListAsync()
 			.ConfigureAwait(false);
@@ -63,7 +64,7 @@ public static class DownloadRequestsService
 			existingDownloadRequest.PfxPath = downloadRequest.PfxPath;
 			existingDownloadRequest.PrivateKeyPassword = downloadRequest.PrivateKeyPassword;
 			existingDownloadRequest.Message = downloadRequest.Message;
-			existingDownloadRequest.DownloadPackages = downloadRequest.DownloadPackages;
+			existingDownloadRequest.DownloadPackages = downloadRequest.DownloadPackages.Select(p => new DownloadPackage { PackageId = p.PackageId }).ToList();
 			existingDownloadRequest.DownloadRequestType = downloadRequest.DownloadRequestType;
 			existingDownloadRequest.RequestDate = downloadRequest.RequestDate;
 			existingDownloadRequest.SentOrReceived = downloadRequest.SentOrReceived;
