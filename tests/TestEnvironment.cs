@@ -33,3 +33,38 @@ public class DatabaseCollection : ICollectionFixture<DatabaseCollection>
 		context.Database.Migrate();
 	}
 }
+
+internal static class TestData
+{
+	public static readonly string CfdiFolder = Path.Combine(AppContext.BaseDirectory, "Data", "Cfdi");
+
+	public static string CfdiFile(string name) => Path.Combine(CfdiFolder, name);
+
+	public static string NewFolder()
+	{
+		string folder = Path.Combine(TestEnvironment.Home, Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(folder);
+		return folder;
+	}
+
+	/// <summary>A new folder with copies of the given test CFDI.</summary>
+	public static string FolderWith(params string[] names)
+	{
+		string folder = NewFolder();
+		foreach (string name in names)
+			File.Copy(CfdiFile(name), Path.Combine(folder, name));
+		return folder;
+	}
+}
+
+/// <summary>Records the reported values as they come (Progress&lt;T&gt; posts them later).</summary>
+internal sealed class ProgressRecorder : IProgress<double>
+{
+	public List<double> Values { get; } = [];
+
+	public void Report(double value)
+	{
+		lock (Values)
+			Values.Add(value);
+	}
+}

@@ -46,7 +46,7 @@ public static class CfdiExcelReportHelpers
         return cells.TakeLast(cells.Count - from).First(x =>
             string.Equals((string)x.Value, columnName, StringComparison.Ordinal)).Start.Column;
     }
-    public static void ApplyHeaderFormatToWorksheet(ExcelWorksheet workSheet)
+    public static void ApplyHeaderFormatToWorksheet(this ExcelWorksheet workSheet)
     {
         var cells = workSheet
             .Cells[1, 1, 1, workSheet.Dimension.End.Column]
@@ -86,7 +86,7 @@ public static class CfdiExcelReportHelpers
         workSheet.Row(1).Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
     }
 
-    public static void MoveExchangeRateColumns(ExcelWorksheet workSheet)
+    public static void MoveExchangeRateColumns(this ExcelWorksheet workSheet)
     {
         var headerCells = workSheet
             .Cells[1, 1, 1, workSheet.Dimension.End.Column]
@@ -105,7 +105,7 @@ public static class CfdiExcelReportHelpers
         workSheet.DeleteColumn(currencyColumnIndex + 2, 2);
     }
 
-    public static void CopyImportColumns(ExcelWorksheet workSheet)
+    public static void CopyImportColumns(this ExcelWorksheet workSheet)
     {
         var headerCells = workSheet
             .Cells[1, 1, 1, workSheet.Dimension.End.Column]
@@ -132,7 +132,7 @@ public static class CfdiExcelReportHelpers
             .Copy(workSheet.Cells[1, currencyColumnIndex + 2, workSheet.Dimension.End.Row, secondTotalColumnIndex]);
     }
 
-    public static void SetMxnExchangeRateToOne(ExcelWorksheet workSheet)
+    public static void SetMxnExchangeRateToOne(this ExcelWorksheet workSheet)
     {
         var headerCells = workSheet
             .Cells[1, 1, 1, workSheet.Dimension.End.Column]
@@ -155,7 +155,7 @@ public static class CfdiExcelReportHelpers
             .Format = "_-* #,##0.0000_-;-* #,##0.0000_-;_-* \"-\"??_-;_-@_-";
     }
 
-    public static void MultiplyImportColumnsByExchangeRateColumns(ExcelWorksheet workSheet)
+    public static void MultiplyImportColumnsByExchangeRateColumns(this ExcelWorksheet workSheet)
     {
         var headerCells = workSheet
             .Cells[1, 1, 1, workSheet.Dimension.End.Column]
@@ -203,7 +203,7 @@ public static class CfdiExcelReportHelpers
     }
 
     public static void InsertReportHeaders(
-        ExcelWorksheet workSheet,
+        this ExcelWorksheet workSheet,
         string reportOwner,
         string subtitle
     )
@@ -275,7 +275,7 @@ public static class CfdiExcelReportHelpers
         };
     }
 
-    public static void ApplyHeaderFormatToPayrollWorksheet(ExcelWorksheet workSheet)
+    public static void ApplyHeaderFormatToPayrollWorksheet(this ExcelWorksheet workSheet)
     {
         workSheet.View.FreezePanes(2, 1);
 
@@ -293,7 +293,7 @@ public static class CfdiExcelReportHelpers
     }
 
     public static void ApplyHeaderFormatToPaymentsWorksheet(
-        ExcelWorksheet workSheet,
+        this ExcelWorksheet workSheet,
         string fontName,
         float fontSize
     )
