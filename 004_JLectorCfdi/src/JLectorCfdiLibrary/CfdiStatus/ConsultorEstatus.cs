@@ -105,7 +105,8 @@ public class ConsultorEstatus
         request.Headers.Add("SOAPAction", "http://tempuri.org/IConsultaCFDIService/Consulta");
 
         string responseString = string.Empty;
-        using HttpResponseMessage response = await Instance.PostAsync(_urlConsultaCFDI, request, token).ConfigureAwait(false);
+        // JCFDI_SAT_CONSULTA_URL points the check at another service (e.g. the stand-in in stubs/SatConsultaCfdi).
+        using HttpResponseMessage response = await Instance.PostAsync(Environment.GetEnvironmentVariable("JCFDI_SAT_CONSULTA_URL") ?? _urlConsultaCFDI, request, token).ConfigureAwait(false);
 
         responseString = await response.Content.ReadAsStringAsync(token).ConfigureAwait(false);
 

@@ -9,7 +9,7 @@ internal class RelacionCfdiConfiguration : IEntityTypeConfiguration<RelacionCfdi
 {
     public void Configure(EntityTypeBuilder<RelacionCfdi> builder)
     {
-        builder.HasNoKey();
+        builder.HasKey(p => new { p.ManagedJCfdiId, p.UuidRelacionado });
 
         builder.Property(p => p.ManagedJCfdiId)
             .IsRequired();

@@ -1,0 +1,113 @@
+// Stand-in for the SAT's CFDI status service: it answers the SOAP "Consulta" that ConsultorEstatus posts
+// from the CFDI XML files of a folder. A CFDI is found when its UUID, issuer and receiver RFC and total match
+// the request; it is "Cancelado" when its UUID is listed in the folder's cancelados.txt (one UUID a line),
+// else "Vigente"; an unknown one gets CodigoEstatus 602.
+using System.Globalization;
+using System.Security;
+using System.Xml.Linq;
+
+namespace SatConsultaCfdi;
+
+public static class ConsultaCfdiServer
+{
+    public const string CancelledListFile = "cancelados.txt";
+
+    public static WebApplication Create(int port, string cfdiFolder)
+    {
+        WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        builder.Logging.ClearProviders();
+
+        WebApplication app = builder.Build();
+        app.MapPost("/ConsultaCFDIService.svc", async (HttpRequest request) =>
+        {
+            using StreamReader reader = new(request.Body);
+            string answer = Answer(await reader.ReadToEndAsync(), cfdiFolder);
+            return Results.Content(answer, "text/xml; charset=utf-8");
+        });
+
+        return app;
+    }
+
+    private static string Answer(string soapRequest, string cfdiFolder)
+    {
+        string expresion = XDocument.Parse(soapRequest).Descendants()
+            .First(e => e.Name.LocalName == "expresionImpresa").Value.Trim().TrimStart('?');
+
+        // The client writes '&' inside an RFC as "&amp;".
+        Dictionary<string, string> values = expresion.Replace("&amp;", "\u0001").Split('&')
+            .Select(pair => pair.Split('=', 2))
+            .Where(pair => pair.Length == 2)
+            .ToDictionary(pair => pair[0], pair => pair[1].Replace('\u0001', '&'));
+
+        XElement? cfdi = Find(cfdiFolder, values);
+        if (cfdi is null)
+            return Envelope("N - 602: Comprobante no encontrado.", "", "No Encontrado", "", "");
+
+        string uuid = values["id"];
+        string cancelledList = Path.Combine(cfdiFolder, CancelledListFile);
+        bool cancelled = File.Exists(cancelledList) && File.ReadLines(cancelledList)
+            .Any(line => string.Equals(line.Trim(), uuid, StringComparison.OrdinalIgnoreCase));
+
+        // Issued income above $1,000 needs the receiver's acceptance to be cancelled.
+        bool withAcceptance = cfdi.Attribute("TipoDeComprobante")?.Value == "I" && Total(cfdi) > 1000;
+
+        return Envelope(
+            "S - Comprobante obtenido satisfactoriamente.",
+            withAcceptance ? "Cancelable con aceptación" : "Cancelable sin aceptación",
+            cancelled ? "Cancelado" : "Vigente",
+            !cancelled ? "" : withAcceptance ? "Cancelado\u00A0con\u00A0aceptación" : "Cancelado sin aceptación",
+            "200");
+    }
+
+    private static XElement? Find(string cfdiFolder, Dictionary<string, string> values)
+    {
+        foreach (string file in Directory.EnumerateFiles(cfdiFolder, "*.xml", SearchOption.AllDirectories))
+        {
+            XElement root;
+            try
+            {
+                root = XDocument.Load(file).Root!;
+            }
+            catch (System.Xml.XmlException)
+            {
+                continue;
+            }
+
+            string? uuid = root.Descendants().FirstOrDefault(e => e.Name.LocalName == "TimbreFiscalDigital")?.Attribute("UUID")?.Value;
+            string? emisor = root.Elements().FirstOrDefault(e => e.Name.LocalName == "Emisor")?.Attribute("Rfc")?.Value;
+            string? receptor = root.Elements().FirstOrDefault(e => e.Name.LocalName == "Receptor")?.Attribute("Rfc")?.Value;
+
+            if (string.Equals(uuid, values.GetValueOrDefault("id"), StringComparison.OrdinalIgnoreCase)
+                && emisor == values.GetValueOrDefault("re")
+                && receptor == values.GetValueOrDefault("rr")
+                && decimal.TryParse(values.GetValueOrDefault("tt"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal total)
+                && total == Total(root))
+            {
+                return root;
+            }
+        }
+
+        return null;
+    }
+
+    private static decimal Total(XElement cfdi)
+        => decimal.Parse(cfdi.Attribute("Total")?.Value ?? "0", CultureInfo.InvariantCulture);
+
+    private static string Envelope(string codigoEstatus, string esCancelable, string estado, string estatusCancelacion, string validacionEfos)
+        => $"""
+            <s:Envelope xmlns:s="http://schemas.xmlsoap.org/soap/envelope/">
+              <s:Body>
+                <ConsultaResponse xmlns="http://tempuri.org/">
+                  <ConsultaResult xmlns:a="http://schemas.datacontract.org/2004/07/Sat.Cfdi.Negocio.ConsultaCfdi.Servicio">
+                    <a:CodigoEstatus>{SecurityElement.Escape(codigoEstatus)}</a:CodigoEstatus>
+                    <a:EsCancelable>{esCancelable}</a:EsCancelable>
+                    <a:Estado>{estado}</a:Estado>
+                    <a:EstatusCancelacion>{estatusCancelacion}</a:EstatusCancelacion>
+                    <a:ValidacionEFOS>{validacionEfos}</a:ValidacionEFOS>
+                  </ConsultaResult>
+                </ConsultaResponse>
+              </s:Body>
+            </s:Envelope>
+            """;
+}
