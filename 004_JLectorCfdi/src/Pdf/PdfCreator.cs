@@ -131,11 +131,10 @@ public class PdfCreator : IPathSelectionStage, IParametersSelectionStage
         {
             token.ThrowIfCancellationRequested();
 
-            string destinationFilename =
-            $"{_destination}\\" +
+            string destinationFilename = Path.Combine(_destination,
             $"{cfdi.Emisor.RFC} - {cfdi.Receptor.RFC} - " +
             $"F-{cfdi.Comprobante.Folio} - {cfdi.Comprobante.Total:#,##0.00} - " +
-            $"{cfdi.UUID.ToUpper()}";
+            $"{cfdi.UUID.ToUpper()}");
 
             var document = new CfdiDocument(cfdi);
             await Task
@@ -161,11 +160,10 @@ public class PdfCreator : IPathSelectionStage, IParametersSelectionStage
 
         var cfdi = _readCfdis[0];
 
-        string destinationFilename =
-            $"{_destination}\\" +
+        string destinationFilename = Path.Combine(_destination,
             $"{cfdi.Emisor.RFC} - {cfdi.Receptor.RFC} - " +
             $"F-{cfdi.Comprobante.Folio} - {cfdi.Comprobante.Total:#,##0.00} - " +
-            $"{cfdi.UUID.ToUpper()}";
+            $"{cfdi.UUID.ToUpper()}");
 
         var document = new CfdiDocument(cfdi);
         await Task.Run(() => document.GeneratePdf($"{destinationFilename}.pdf"), token);

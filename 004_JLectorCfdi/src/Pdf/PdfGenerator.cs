@@ -50,11 +50,10 @@ public class PdfGenerator(
                 await Task
                     .Run(() =>
                         new CfdiDocument(cfdi)
-                            .GeneratePdf(
-                                $"{_pdfFolder}\\" +
+                            .GeneratePdf(Path.Combine(_pdfFolder,
                                 $"{cfdi.Emisor.RFC} - {cfdi.Receptor.RFC} - " +
                                 $"F-{cfdi.Comprobante.Folio} - {cfdi.Comprobante.Total:#,##0.00} - " +
-                                $"{cfdi.UUID.ToUpper()}.pdf")
+                                $"{cfdi.UUID.ToUpper()}.pdf"))
                     , c)
                     .ConfigureAwait(false);
 
@@ -121,7 +120,7 @@ public class PdfGenerator(
                 string destinationFilename = Path.GetFileNameWithoutExtension(pdfName);
 
                 await CopyFileAsync(xml,
-                    destinationFolder + "\\" + destinationFilename + ".xml", default);
+                    Path.Combine(destinationFolder, destinationFilename + ".xml"), default);
             }
         }
     }

@@ -1,5 +1,5 @@
 using DraleFen.JLectorCfdi.Models;
-using DraleFen.JLectorCfdi.Models.Conceptos;
+using static DraleFen.JLectorCfdi.Models.Conceptos;
 using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
