@@ -55,6 +55,10 @@ namespace DraleFen.LectorCfdi.UI.WPF
 					services.AddTransient<UsersViewModel>();
 					services.AddTransient<PlaywrightCfdiDownloaderViewModel>();
 					services.AddTransient<CfdiDownloaderViewModel>();
+					services.AddTransient<DownloadSchedulesViewModel>();
+					services.AddTransient<ScheduleDownloadsViewModel>();
+					services.AddTransient<XmlExtractionViewModel>();
+					services.AddTransient<PfxCreationViewModel>();
 					services.AddTransient<CfdiReaderViewModel>();
 					services.AddTransient<PdfViewModel>();
 					services.AddTransient<DownloadOpinionCumplimientoViewModel>();

@@ -1,5 +1,5 @@
 namespace DraleFen.JLectorCfdi.UI.WPF.ValueConverters;
-internal class IntToTextConverter : BaseValueConverter<IntToTextConverter>
+internal class IntToTextConverter : BaseConverter<IntToTextConverter>
 {
     /// <summary>
     /// Converts an int to its formatted text.

@@ -1,4 +1,5 @@
 using System.Reflection;
+using DraleFen.JLectorCfdi.UI.WPF.Views.ControlPanel;
 
 namespace DraleFen.JLectorCfdi.UI.WPF;
 

@@ -8,7 +8,7 @@ public abstract partial class ViewModelBase : ObservableObject, INavigationServi
 	private readonly Notifier _notifier = new(cfg =>
 	{
 		cfg.PositionProvider = new WindowPositionProvider(
-			parentWindow: Application.Current.MainWindow,
+			parentWindow: System.Windows.Application.Current.MainWindow,
 			corner: Corner.BottomRight,
 			offsetX: 15,
 			offsetY: 15);
@@ -17,7 +17,7 @@ public abstract partial class ViewModelBase : ObservableObject, INavigationServi
 			notificationLifetime: TimeSpan.FromSeconds(5),
 			maximumNotificationCount: MaximumNotificationCount.FromCount(5));
 
-		cfg.Dispatcher = Application.Current.Dispatcher;
+		cfg.Dispatcher = System.Windows.Application.Current.Dispatcher;
 	});
 
 	public event EventHandler<ViewModelNavigationEventArgs> NavigationChanged = (sender, e) => { };
@@ -48,7 +48,7 @@ public abstract partial class ViewModelBase : ObservableObject, INavigationServi
 			CurrentViewModel.Dispose();
 		}
 
-		await Application.Current.Dispatcher.InvokeAsync(async () =>
+		await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
 		{
 			ViewModelBase viewModel = ViewModelLocator.Instance.Find(viewModelName);
 			CurrentViewModel = viewModel;
@@ -59,7 +59,7 @@ public abstract partial class ViewModelBase : ObservableObject, INavigationServi
 
 	private async void OnNavigationChanged(object? sender, ViewModelNavigationEventArgs e)
 	{
-		await Application.Current.Dispatcher.Invoke(async () =>
+		await System.Windows.Application.Current.Dispatcher.Invoke(async () =>
 		{
 			if (CurrentViewModel is not null)
 			{

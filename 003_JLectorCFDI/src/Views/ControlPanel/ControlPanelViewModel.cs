@@ -756,7 +756,7 @@ internal partial class ControlPanelViewModel : ViewModelBase
             CfdiReportService service = new();
             await service.ExportReportAsync(
                 cfdis: cfdisWithDiffStatus,
-                reportSettings: reportSettings,
+                settings: reportSettings,
                 progress: progressReporter
             ).ConfigureAwait(false);
 
@@ -902,7 +902,7 @@ internal partial class ControlPanelViewModel : ViewModelBase
             CfdiReportService service = new();
             await service.ExportReportAsync(
                 cfdis: repo,
-                reportSettings: reportSettings,
+                settings: reportSettings,
                 progress: progressReporter
             );
 

@@ -1,14 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DraleFen.JLectorCfdi.Enumerations;
-using DraleFen.JLectorCfdi.Interfaces;
 using DraleFen.JLectorCfdi.Pdf;
 using DraleFen.JLectorCfdi.UI.WPF.Helpers;
 using DraleFen.JLectorCfdi.UI.WPF.Services.Dialogs;
 using DraleFen.JLectorCfdi.UI.WPF.Services.Licenses;
 using DraleFen.JLectorCfdi.UI.WPF.Views.Dialogs;
-using DraleFen.LectorCfdi.UI.WPF.Mvvm;
-using DraleFen.LectorCfdi.UI.WPF.App;
+using static DraleFen.LectorCfdi.UI.WPF.App;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Diagnostics;
@@ -136,7 +133,7 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.PDF
                     UseShellExecute = true
                 });
 
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     if (status.DaysRemaining <= 7)
                     {
@@ -149,14 +146,14 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.PDF
             }
             catch (AggregateException ae)
             {
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     ShowError(ae.Message);
                 });
             }
             catch (Exception ex)
             {
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     ShowError(ex.Message);
                 });
@@ -171,12 +168,12 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.PDF
 
         private void ChangeProgress(object? sender, double e)
         {
-            Application.Current.Dispatcher.InvokeAsync(() => Progress = e);
+            System.Windows.Application.Current.Dispatcher.InvokeAsync(() => Progress = e);
         }
 
         private void ChangeActualProcess(string actualProcess)
         {
-            Application.Current.Dispatcher.InvokeAsync(() =>
+            System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 ActualProcess = actualProcess;
             });

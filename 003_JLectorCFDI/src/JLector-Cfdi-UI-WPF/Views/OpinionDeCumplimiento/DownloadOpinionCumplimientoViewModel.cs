@@ -112,7 +112,7 @@ internal partial class DownloadOpinionCumplimientoViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 ShowError($"Error al verificar la licencia, por favor revise su conexión a Internet.\n\r{ex.Message}");
             });
@@ -136,7 +136,7 @@ internal partial class DownloadOpinionCumplimientoViewModel : ViewModelBase
 
         await SaveOpinionesCumplimientoAsync();
 
-        await Application.Current.Dispatcher.InvokeAsync(async () =>
+        await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
         {
             ShowInfo("Estatus de descarga reiniciados");
         });
@@ -151,7 +151,7 @@ internal partial class DownloadOpinionCumplimientoViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 ShowError("Error al guardar las opiniones de cumplimiento: " + ex.Message);
             });
@@ -189,7 +189,7 @@ internal partial class DownloadOpinionCumplimientoViewModel : ViewModelBase
 
         if (DownloadSettingSelection == "Descargar Seleccionado" && SelectedScheduledDownload == null)
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 ShowInfo("Debe seleccionar un cliente.");
             });
@@ -230,7 +230,7 @@ internal partial class DownloadOpinionCumplimientoViewModel : ViewModelBase
 
         if (pendingToDownload.Count == 0)
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 ShowInfo("No se descargó ninguna opinión de cumplimiento.");
             });
@@ -350,7 +350,7 @@ internal partial class DownloadOpinionCumplimientoViewModel : ViewModelBase
                 {
                     scheduledDownload.OpinionCumplimientoWasDownload = "Error";
 
-                    await Application.Current.Dispatcher.InvokeAsync(async () =>
+                    await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                     {
                         ShowError($"Error con RFC {scheduledDownload.Rfc}: " + ex.Message);
                     });
@@ -366,7 +366,7 @@ internal partial class DownloadOpinionCumplimientoViewModel : ViewModelBase
 
         await SaveOpinionesCumplimientoAsync();
 
-        await Application.Current.Dispatcher.InvokeAsync(async () =>
+        await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
         {
             ShowSuccess("Proceso de descarga finalizado.");
         });

@@ -347,7 +347,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
             }
             catch (Exception ex)
             {
-                await Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
             }
 
             AutomaticValidateRequest();
@@ -375,7 +375,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
         }
         finally
         {
@@ -407,7 +407,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
 
         if (SelectedDownloadRequestModel.RequestStatus != "Terminada")
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 ShowInfo("Para descargar el paquete, el estatus de la solicitud debe ser \"Terminada\"."));
             IsDownloading = false;
             return;
@@ -435,7 +435,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
 
                 if (packagesFromId.Count == 0)
                 {
-                    await Application.Current.Dispatcher.InvokeAsync(async () =>
+                    await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                         ShowInfo("No hay paquetes para descargar. Por favor intente comprobar nuevamente las solicitudes, para actualizar los paquetes a descargar."));
                     return;
                 }
@@ -455,7 +455,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
 
                 await PrepareFoldersAndDownloadAsync(packagesFromId);
 
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     ShowSuccess("Paquete(s) descargado(s) con éxito.");
                     if (status.DaysRemaining <= 7)
@@ -469,7 +469,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
             }
             catch (Exception ex)
             {
-                await Application.Current.Dispatcher.InvokeAsync(async () =>
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 {
                     IsDownloading = false;
                     ShowError(ex.Message);
@@ -564,7 +564,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
             };
             Process.Start(startInfo);
 
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
                 ShowSuccess("Paquete(s) descargado(s) con éxito."));
             return;
         }
@@ -639,11 +639,11 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
             var saved = await DownloadRequestsService.SaveDownloadRequestAsync(requestDownload).ConfigureAwait(false);
 
             if (saved)
-                await Application.Current.Dispatcher.InvokeAsync(async () => ShowSuccess($"Solicitud guardada: {requestDownload.RequestId}"));
+                await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowSuccess($"Solicitud guardada: {requestDownload.RequestId}"));
         }
         catch (Exception ex)
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
         }
         finally
         {
@@ -657,7 +657,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
         }
     }
     [RelayCommand]
@@ -684,7 +684,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
 
         if (!int.TryParse(SelectedDownloadRequestModel.RemainingDownloads, out var remainingDownloads))
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () => ShowError("No pudo actualizarse la cantidad de descargas restantes de la solicitud de descarga."));
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowError("No pudo actualizarse la cantidad de descargas restantes de la solicitud de descarga."));
             return;
         }
 
@@ -708,7 +708,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
             await DownloadRequestsService.GetDownloadRequestsAsync(_webServiceSat.DownloadParameters.ApplicantRfc).ConfigureAwait(false);
 
             var requestsFromDb = downloadRequestsFromDb;
-            await Application.Current.Dispatcher.InvokeAsync(() =>
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 DownloadRequestsModels.Clear();
                 foreach (var downloadRequest in requestsFromDb)
@@ -751,7 +751,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
         }
         catch(Exception ex)
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () => ShowError("No pudieron recuperarse las solicitudes de descargas.Compruebe la base de datos.\n" + ex.Message));
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowError("No pudieron recuperarse las solicitudes de descargas.Compruebe la base de datos.\n" + ex.Message));
         }
     }
     [RelayCommand]
@@ -844,7 +844,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
             return false;
         }
 
@@ -857,10 +857,10 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
         CanAutoQuery = false;
         if (!await ValidateAllRequestsAsync().ConfigureAwait(false))
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () => ShowError("Una o más solicitudes no pudieron validarse.\nCompruebe su conexión a Internet o intente más tarde."));
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowError("Una o más solicitudes no pudieron validarse.\nCompruebe su conexión a Internet o intente más tarde."));
         }
         await ShowDownloadRequestsAsync().ConfigureAwait(false);
-        await Application.Current.Dispatcher.InvokeAsync(async () => ShowInfo("Solicitudes comprobadas."));
+        await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowInfo("Solicitudes comprobadas."));
         CanQuery = true;
         CanAutoQuery = true;
     }

@@ -999,7 +999,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
 
         if (string.IsNullOrEmpty(SendingOption))
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 ShowError("Por favor seleccione una opción.");
             });
@@ -1009,7 +1009,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
 
         if (ScheduledDownloads.Any(x => x.IsDownloaded != "Sí"))
         {
-            await Application.Current.Dispatcher.InvokeAsync(async () =>
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
             {
                 ShowInfo(
                     "Las solicitudes terminadas no descargadas serán omitidas.");

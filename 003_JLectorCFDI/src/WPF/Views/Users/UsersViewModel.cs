@@ -67,7 +67,7 @@ internal partial class UsersViewModel : ViewModelBase
             return;
         }
 
-        var extractedUsers = new List<JXLExtractedData.JXLExtractedRow>();
+        var extractedUsers = new List<JXLDataTableExtractor.JXLExtractedData.JXLExtractedRow>();
 
         try
         {

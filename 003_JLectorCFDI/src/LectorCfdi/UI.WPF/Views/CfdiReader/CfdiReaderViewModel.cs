@@ -5,13 +5,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DraleFen.JDescarga.Application.Services;
 using DraleFen.JDescarga.Domain.Entities;
-using DraleFen.JLectorCfdi.Application.Services.Licenses;
 using DraleFen.JLectorCfdi.Application.Services.Reports;
 using DraleFen.JLectorCfdi.CfdiStatus;
 using DraleFen.JLectorCfdi.Models;
 using DraleFen.JLectorCfdi.UI.WPF.Helpers;
 using DraleFen.JLectorCfdi.UI.WPF.Services.Licenses;
-using DraleFen.LectorCfdi.UI.WPF.App;
+using static DraleFen.LectorCfdi.UI.WPF.App;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DraleFen.JLectorCfdi.UI.WPF.Views.CfdiReader;
