@@ -31,6 +31,7 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.CfdiDownloader
         public ScheduleDownloadsViewModel()
         {
             _ = Task.Run(LoadSchedulesAsync);
+            ReturnToCfdiDownloaderView += async (_, _) => await NavigateFromChildViewModelAsync(nameof(CfdiDownloaderViewModel));
         }
 
         private async Task LoadSchedulesAsync()

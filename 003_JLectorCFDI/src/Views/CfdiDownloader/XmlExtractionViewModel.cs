@@ -18,6 +18,9 @@ internal partial class XmlExtractionViewModel : ViewModelBase
 
     public event EventHandler<bool>? ReturnToCfdiDownloaderView;
 
+    public XmlExtractionViewModel() =>
+        ReturnToCfdiDownloaderView += async (_, _) => await NavigateFromChildViewModelAsync(nameof(CfdiDownloaderViewModel));
+
     [RelayCommand]
     private async Task DecompressAsync()
     {

@@ -6,6 +6,7 @@ using DraleFen.JDescarga.Domain.Entities;
 using DraleFen.JLectorCfdi.Application.Services.Reports;
 using DraleFen.JLectorCfdi.CfdiStatus;
 using DraleFen.JLectorCfdi.Models;
+using DraleFen.JLectorCfdi.Reports;
 using DraleFen.JLectorCfdi.UI.WPF.Helpers;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
@@ -784,7 +785,29 @@ internal partial class ControlPanelViewModel : ViewModelBase
     [RelayCommand]
     private async Task GeneratePaymentsReportAsync()
     {
-        return;
+        if (CfdiLoaded is null || !CfdiLoaded.Any(x => x.Comprobante.TipoComprobante == "Pago"))
+        {
+            ShowInfo("No hay CFDI de pagos cargados en memoria para generar el reporte de complementos de pagos.");
+            return;
+        }
+
+        string reportRoute = PathPicker.ShowSaveFileDialog("Seleccione la ruta para guardar el reporte de Excel", "Libro de Excel (*.xlsx)|*.xlsx");
+        if (string.IsNullOrEmpty(reportRoute))
+            return;
+
+        ChangeActualProcess("Exportando a Excel...");
+        File.Delete(reportRoute);
+        CfdiExcelReport report = new();
+        await report.ExportPaymentsAsync(reportRoute, "Pagos", [.. CfdiLoaded]);
+        ChangeActualProcess(string.Empty);
+
+        if (report.Exceptions.Count > 0)
+        {
+            ShowError("Error al generar el reporte: " + string.Join("\n", report.Exceptions));
+            return;
+        }
+
+        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { UseShellExecute = true, FileName = reportRoute });
     }
 
     [RelayCommand]

@@ -23,6 +23,9 @@ internal partial class PfxCreationViewModel : ViewModelBase
 
     public event EventHandler<bool>? ReturnToCfdiDownloaderView;
 
+    public PfxCreationViewModel() =>
+        ReturnToCfdiDownloaderView += async (_, _) => await NavigateFromChildViewModelAsync(nameof(CfdiDownloaderViewModel));
+
     public override Task OnLoadAsync() => Task.CompletedTask;
 
     public override Task OnUnloadAsync() => Task.CompletedTask;

@@ -93,6 +93,10 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
         FillRequestStates();
         SecondsToRetry = TimeSpan.Zero.ToString();
         Task.Run(ThereAreScheduleDownloads);
+        GoToPfxCreation += async (_, _) => await NavigateFromChildViewModelAsync(nameof(PfxCreationViewModel));
+        GoToScheduleDownloads += async (_, _) => await NavigateFromChildViewModelAsync(nameof(ScheduleDownloadsViewModel));
+        GoToDownloadSchedulesViewModel += async (_, _) => await NavigateFromChildViewModelAsync(nameof(DownloadSchedulesViewModel));
+        GoToExtractAndRenameXML += async (_, _) => await NavigateFromChildViewModelAsync(nameof(XmlExtractionViewModel));
     }
 
     private async Task ThereAreScheduleDownloads()

@@ -79,6 +79,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
             "Seleccionado",
             "Todos"
         ];
+        ReturnToCfdiDownloaderView += async (_, _) => await NavigateFromChildViewModelAsync(nameof(CfdiDownloaderViewModel));
     }
 
     public enum EnviadosORecibidos
