@@ -81,7 +81,8 @@ public static class ConsultaCfdiServer
             if (string.Equals(uuid, values.GetValueOrDefault("id"), StringComparison.OrdinalIgnoreCase)
                 && emisor == values.GetValueOrDefault("re")
                 && receptor == values.GetValueOrDefault("rr")
-                && decimal.TryParse(values.GetValueOrDefault("tt"), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal total)
+                // The client writes the total in its culture, whose decimal separator may be a comma.
+                && decimal.TryParse(values.GetValueOrDefault("tt")?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal total)
                 && total == Total(root))
             {
                 return root;

@@ -50,7 +50,7 @@ public class PdfTests
 		Assert.Contains(IngresoUuid, text);
 		Assert.Contains("Servicio de consultoría", text);
 		Assert.Contains("Licencia de software", text);
-		Assert.Contains("Total: 1,640.00", text);
+		Assert.Contains($"Total: {1640m:#,##0.00}", text);
 		Assert.Contains("1/1", text);
 	}
 
@@ -65,7 +65,7 @@ public class PdfTests
 		Assert.Contains("Complemento de Pagos", pago);
 		Assert.Contains("OP-889", pago);
 		Assert.Contains(IngresoUuid, pago);
-		Assert.Contains("1,640.00", pago);
+		Assert.Contains($"{1640m:#,##0.00}", pago);
 
 		string nomina = Text(Directory.GetFiles(pdfFolder, "*F-12*").Single());
 		Assert.Contains("Complemento de Nómina", nomina);
