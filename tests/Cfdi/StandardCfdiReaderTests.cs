@@ -124,7 +124,7 @@ public class StandardCfdiReaderTests
 	}
 
 	[Fact]
-	public async Task A_folder_with_an_xml_that_is_not_a_cfdi_is_refused_naming_the_file()
+	public async Task An_xml_that_is_not_a_cfdi_or_not_well_formed_is_refused_naming_the_file()
 	{
 		string folder = TestData.FolderWith("ingreso-4.0.xml");
 		string notCfdi = Path.Combine(folder, "pedido.xml");
@@ -133,5 +133,10 @@ public class StandardCfdiReaderTests
 		InvalidDataException ex = await Assert.ThrowsAsync<InvalidDataException>(
 			() => new StandardCfdiReader(6).ReadFromFolderAsync(folder, CancellationToken.None));
 		Assert.Contains(notCfdi, ex.Message);
+
+		string broken = Path.Combine(TestData.NewFolder(), "roto.xml");
+		await File.WriteAllTextAsync(broken, "<cfdi:Comprobante");
+		ex = await Assert.ThrowsAsync<InvalidDataException>(() => new StandardCfdiReader(6).ReadCfdiAsync(broken, CancellationToken.None));
+		Assert.Contains(broken, ex.Message);
 	}
 }

@@ -71,6 +71,7 @@ public class JDescargaServicesTests
 		Assert.True(await DownloadRequestsService.DeleteRequestAsync("req-1"));
 		Assert.Null(await DownloadRequestsService.GetDownloadRequestAsync("req-1"));
 		Assert.Empty(await DownloadRequestsService.GetPackagesId("req-1"));
+		Assert.False(await DownloadRequestsService.DeleteRequestAsync("req-1"));
 	}
 
 	[Fact]
