@@ -43,12 +43,13 @@ public class CfdiServiceTests
 			 new() { ManagedJCfdiId = egreso.ManagedJCfdiId, TipoRelacion = "01", UuidRelacionado = "I-2" }], CancellationToken.None);
 		Assert.True(saved, message);
 
-		var (resaved, _) = await CfdiService.UpsertCfdiRelationsAsync(user,
-			[new() { ManagedJCfdiId = egreso.ManagedJCfdiId, TipoRelacion = "03", UuidRelacionado = "I-1" }], CancellationToken.None);
-		Assert.True(resaved);
+		var (resaved, resaveMessage) = await CfdiService.UpsertCfdiRelationsAsync(user,
+			[new() { ManagedJCfdiId = egreso.ManagedJCfdiId, TipoRelacion = "03", UuidRelacionado = "I-1" },
+			 new() { ManagedJCfdiId = egreso.ManagedJCfdiId, TipoRelacion = "03", UuidRelacionado = "I-2" }], CancellationToken.None);
+		Assert.True(resaved, resaveMessage);
 
 		using CfdiDatabaseContext context = new(user);
-		Assert.Equal([("03", "I-1"), ("01", "I-2")],
+		Assert.Equal([("03", "I-1"), ("03", "I-2")],
 			(await context.RelacionesCfdi.OrderBy(r => r.UuidRelacionado).ToListAsync()).Select(r => (r.TipoRelacion, r.UuidRelacionado)));
 	}
 

@@ -90,7 +90,7 @@ public static class CfdiService {
 
       foreach (RelacionCfdi relation in relacionesCfdi) {
         RelacionCfdi? existingRelation = await context.RelacionesCfdi
-          .FirstOrDefaultAsync(x => x.ManagedJCfdiId == relation.ManagedJCfdiId, token);
+          .FirstOrDefaultAsync(x => x.ManagedJCfdiId == relation.ManagedJCfdiId && x.UuidRelacionado == relation.UuidRelacionado, token);
 
         if (existingRelation is null) {
           context.RelacionesCfdi.Add(relation);
