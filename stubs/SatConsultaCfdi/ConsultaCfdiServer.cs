@@ -1,5 +1,5 @@
 // Stand-in for the SAT's CFDI status service: it answers the SOAP "Consulta" that ConsultorEstatus posts
-// from the CFDI XML files of a folder. A CFDI is found when its UUID, issuer and receiver RFC and total match
+// from the CFDI XML files of a folder, read once when it starts. A CFDI is found when its UUID, issuer and receiver RFC and total match
 // the request; it is "Cancelado" when its UUID is listed in the folder's cancelados.txt (one UUID a line),
 // else "Vigente"; an unknown one gets CodigoEstatus 602.
 using System.Globalization;
@@ -18,18 +18,19 @@ public static class ConsultaCfdiServer
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Logging.ClearProviders();
 
+        Dictionary<string, XElement> cfdiByUuid = ReadCfdi(cfdiFolder);
         WebApplication app = builder.Build();
         app.MapPost("/ConsultaCFDIService.svc", async (HttpRequest request) =>
         {
             using StreamReader reader = new(request.Body);
-            string answer = Answer(await reader.ReadToEndAsync(), cfdiFolder);
+            string answer = Answer(await reader.ReadToEndAsync(), cfdiFolder, cfdiByUuid);
             return Results.Content(answer, "text/xml; charset=utf-8");
         });
 
         return app;
     }
 
-    private static string Answer(string soapRequest, string cfdiFolder)
+    private static string Answer(string soapRequest, string cfdiFolder, Dictionary<string, XElement> cfdiByUuid)
     {
         string expresion = XDocument.Parse(soapRequest).Descendants()
             .First(e => e.Name.LocalName == "expresionImpresa").Value.Trim().TrimStart('?');
@@ -40,7 +41,7 @@ public static class ConsultaCfdiServer
             .Where(pair => pair.Length == 2)
             .ToDictionary(pair => pair[0], pair => pair[1].Replace('\u0001', '&'));
 
-        XElement? cfdi = Find(cfdiFolder, values);
+        XElement? cfdi = Find(cfdiByUuid, values);
         if (cfdi is null)
             return Envelope("N - 602: Comprobante no encontrado.", "", "No Encontrado", "", "");
 
@@ -60,8 +61,10 @@ public static class ConsultaCfdiServer
             "200");
     }
 
-    private static XElement? Find(string cfdiFolder, Dictionary<string, string> values)
+    /// <summary>The CFDI of the folder by the UUID of their stamp.</summary>
+    private static Dictionary<string, XElement> ReadCfdi(string cfdiFolder)
     {
+        Dictionary<string, XElement> cfdiByUuid = new(StringComparer.OrdinalIgnoreCase);
         foreach (string file in Directory.EnumerateFiles(cfdiFolder, "*.xml", SearchOption.AllDirectories))
         {
             XElement root;
@@ -75,21 +78,28 @@ public static class ConsultaCfdiServer
             }
 
             string? uuid = root.Descendants().FirstOrDefault(e => e.Name.LocalName == "TimbreFiscalDigital")?.Attribute("UUID")?.Value;
-            string? emisor = root.Elements().FirstOrDefault(e => e.Name.LocalName == "Emisor")?.Attribute("Rfc")?.Value;
-            string? receptor = root.Elements().FirstOrDefault(e => e.Name.LocalName == "Receptor")?.Attribute("Rfc")?.Value;
-
-            if (string.Equals(uuid, values.GetValueOrDefault("id"), StringComparison.OrdinalIgnoreCase)
-                && emisor == values.GetValueOrDefault("re")
-                && receptor == values.GetValueOrDefault("rr")
-                // The client writes the total in its culture, whose decimal separator may be a comma.
-                && decimal.TryParse(values.GetValueOrDefault("tt")?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal total)
-                && total == Total(root))
-            {
-                return root;
-            }
+            if (uuid is not null)
+                cfdiByUuid[uuid] = root;
         }
 
-        return null;
+        return cfdiByUuid;
+    }
+
+    private static XElement? Find(Dictionary<string, XElement> cfdiByUuid, Dictionary<string, string> values)
+    {
+        if (!cfdiByUuid.TryGetValue(values.GetValueOrDefault("id") ?? string.Empty, out XElement? root))
+            return null;
+
+        string? emisor = root.Elements().FirstOrDefault(e => e.Name.LocalName == "Emisor")?.Attribute("Rfc")?.Value;
+        string? receptor = root.Elements().FirstOrDefault(e => e.Name.LocalName == "Receptor")?.Attribute("Rfc")?.Value;
+
+        return emisor == values.GetValueOrDefault("re")
+            && receptor == values.GetValueOrDefault("rr")
+            // The client writes the total in its culture, whose decimal separator may be a comma.
+            && decimal.TryParse(values.GetValueOrDefault("tt")?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal total)
+            && total == Total(root)
+            ? root
+            : null;
     }
 
     private static decimal Total(XElement cfdi)
