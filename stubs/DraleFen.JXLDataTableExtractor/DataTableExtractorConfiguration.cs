@@ -68,7 +68,7 @@ public class DataTableExtractorConfiguration
     public List<JXLExtractedRow> GetExtractedRows()
     {
         using ExcelPackage package = new(new FileInfo(_workbook));
-        ExcelWorksheet sheet = package.Workbook.Worksheets[_worksheet + 1];
+        ExcelWorksheet sheet = package.Workbook.Worksheets[_worksheet];
         List<JXLExtractedRow> rows = [];
         if (sheet.Dimension is null)
             return rows;

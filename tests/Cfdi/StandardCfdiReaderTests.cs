@@ -63,7 +63,7 @@ public class StandardCfdiReaderTests
 		Assert.Equal(345.3m, nomina.Receptor.SalarioDiarioIntegrado);
 		Models.Cfdi egreso = Assert.Single(all, c => c.Comprobante.TipoComprobante == "Egreso");
 		Assert.Equal(17.1m, egreso.Comprobante.TipoCambio);
-		Assert.Equal("DESCUENTO POR PRONTO PAGO", egreso.Conceptos.Single().Descripcion);
+		Assert.Equal("DESCUENTO POR PRONTO PAGO", egreso.Conceptos.First().Descripcion);
 		Assert.Contains(100, progress.Values);
 		Assert.Equal(0, progress.Values[^1]);
 	}

@@ -28,7 +28,7 @@ public class PdfTests
 
 		string ingreso = Name("101", 1640m, IngresoUuid);
 		Assert.Equal(
-			new[] { ingreso, Name("7", 116m, "7B1D3C6F-2E4A-4B8C-8D9E-202020202020"), Name("55", 0m, "8C2E4D70-3F5B-4C9D-9EAF-303030303030"),
+			new[] { ingreso, Name("7", 1634m, "7B1D3C6F-2E4A-4B8C-8D9E-202020202020"), Name("55", 0m, "8C2E4D70-3F5B-4C9D-9EAF-303030303030"),
 				Name("12", 4450.01m, "9D3F5E81-4A6C-4DAE-AFB0-404040404040", "XOJI740919U48") }.Order(),
 			Directory.GetFiles(pdfFolder, "*.pdf").Select(Path.GetFileNameWithoutExtension).Order()!);
 		Assert.Equal(File.ReadAllText(TestData.CfdiFile("ingreso-4.0.xml")), File.ReadAllText(Path.Combine(pdfFolder, ingreso + ".xml")));

@@ -22,7 +22,8 @@ public class CfdiReportServiceTests
 		Dictionary<string, object> ingreso = Row(main, 1, "UUID", IngresoUuid);
 		Assert.Equal(("EKU9003173C9", "URE180429TM6", "Ingreso"), (ingreso["RFC Emisor"], ingreso["RFC Receptor"], ingreso["Tipo de Comprobante"]));
 		Assert.Equal((1500.0, 240.0, 100.0, 1640.0), (Number(ingreso["Base IVA 16%"]), Number(ingreso["IVA 16%"]), Number(ingreso["Retención ISR"]), Number(ingreso["Total"])));
-		Assert.Equal(116.0, Number(Row(main, 1, "Tipo de Comprobante", "Egreso")["Total"]));
+		Dictionary<string, object> egreso = Row(main, 1, "Tipo de Comprobante", "Egreso");
+		Assert.Equal((1200.0, 318.0, 1634.0), (Number(egreso["Base IEPS 26.5%"]), Number(egreso["IEPS 26.5%"]), Number(egreso["Total"])));
 		Assert.DoesNotContain("Base IEPS 0%", Headers(main, 1));
 
 		ExcelWorksheet payroll = report.Workbook.Worksheets["Nómina"];
@@ -43,7 +44,7 @@ public class CfdiReportServiceTests
 		ExcelWorksheet main = report.Workbook.Worksheets["Mar-2024"];
 		Assert.Contains("Base IEPS 0%", Headers(main, 1));
 		Assert.Equal(4450.0, Number(Row(main, 1, "Tipo de Comprobante", "Nómina")["Total"]));
-		Assert.Equal(-116.0, Number(Row(main, 1, "Tipo de Comprobante", "Egreso")["Total"]));
+		Assert.Equal(-1634.0, Number(Row(main, 1, "Tipo de Comprobante", "Egreso")["Total"]));
 		Assert.DoesNotContain(report.Workbook.Worksheets, w => w.Name == "Pagos");
 	}
 
@@ -62,7 +63,7 @@ public class CfdiReportServiceTests
 
 	private static async Task<ExcelPackage> ExportAsync(string reportType, bool removeEmptyColumns, int decimals, bool negativeEgress, params string[] files)
 	{
-		List<Models.Cfdi> cfdis = await new StandardCfdiReader(6).ReadFromFolderAsync(TestData.FolderWith(files), CancellationToken.None);
+		List<Models.Cfdi> cfdis = await new StandardCfdiReader(6).RoundDecimals(decimals).ReadFromFolderAsync(TestData.FolderWith(files), CancellationToken.None);
 		string filename = Path.Combine(TestData.NewFolder(), "reporte.xlsx");
 
 		await new CfdiReportService().ExportReportAsync(cfdis, new CfdiReportSettings

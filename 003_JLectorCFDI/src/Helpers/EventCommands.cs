@@ -8,15 +8,15 @@ public static class EventCommands
 {
 	public static readonly DependencyProperty LoadedProperty = DependencyProperty.RegisterAttached(
 		"Loaded", typeof(ICommand), typeof(EventCommands),
-		new PropertyMetadata(null, (d, _) => ((FrameworkElement)d).Loaded += (s, _) => GetLoaded((DependencyObject)s)?.Execute(null)));
+		new PropertyMetadata(null, (d, e) => { if (e.OldValue is null) ((FrameworkElement)d).Loaded += (s, _) => GetLoaded((DependencyObject)s)?.Execute(null); }));
 
 	public static readonly DependencyProperty UnloadedProperty = DependencyProperty.RegisterAttached(
 		"Unloaded", typeof(ICommand), typeof(EventCommands),
-		new PropertyMetadata(null, (d, _) => ((FrameworkElement)d).Unloaded += (s, _) => GetUnloaded((DependencyObject)s)?.Execute(null)));
+		new PropertyMetadata(null, (d, e) => { if (e.OldValue is null) ((FrameworkElement)d).Unloaded += (s, _) => GetUnloaded((DependencyObject)s)?.Execute(null); }));
 
 	public static readonly DependencyProperty SelectionChangedProperty = DependencyProperty.RegisterAttached(
 		"SelectionChanged", typeof(ICommand), typeof(EventCommands),
-		new PropertyMetadata(null, (d, _) => ((Selector)d).SelectionChanged += (s, _) => GetSelectionChanged((DependencyObject)s)?.Execute(null)));
+		new PropertyMetadata(null, (d, e) => { if (e.OldValue is null) ((Selector)d).SelectionChanged += (s, _) => GetSelectionChanged((DependencyObject)s)?.Execute(null); }));
 
 	public static ICommand? GetLoaded(DependencyObject element) => (ICommand?)element.GetValue(LoadedProperty);
 

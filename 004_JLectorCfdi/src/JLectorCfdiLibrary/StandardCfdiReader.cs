@@ -230,7 +230,7 @@ public class StandardCfdiReader : ICfdiReader<Cfdi>
                 Impuesto = Text(traslado, "Impuesto"),
                 TipoFactor = Text(traslado, "TipoFactor"),
                 Base = Number(traslado, "Base"),
-                TasaOCuota = Number(traslado, "TasaOCuota"),
+                TasaOCuota = Rate(traslado, "TasaOCuota"),
                 Importe = Number(traslado, "Importe"),
             });
         }
@@ -242,7 +242,7 @@ public class StandardCfdiReader : ICfdiReader<Cfdi>
                 Impuesto = Text(retencion, "Impuesto"),
                 TipoFactor = Text(retencion, "TipoFactor"),
                 Base = Number(retencion, "Base"),
-                TasaOCuota = Number(retencion, "TasaOCuota"),
+                TasaOCuota = Rate(retencion, "TasaOCuota"),
                 Importe = Number(retencion, "Importe"),
             });
         }
@@ -308,7 +308,7 @@ public class StandardCfdiReader : ICfdiReader<Cfdi>
                         ImpuestoDR = Text(traslado, "ImpuestoDR"),
                         TipoFactorDR = Text(traslado, "TipoFactorDR"),
                         BaseDR = Number(traslado, "BaseDR"),
-                        TasaOCuotaDR = Number(traslado, "TasaOCuotaDR"),
+                        TasaOCuotaDR = Rate(traslado, "TasaOCuotaDR"),
                         ImporteDR = Number(traslado, "ImporteDR"),
                     });
                 }
@@ -320,7 +320,7 @@ public class StandardCfdiReader : ICfdiReader<Cfdi>
                         ImpuestoDR = Text(retencion, "ImpuestoDR"),
                         TipoFactorDR = Text(retencion, "TipoFactorDR"),
                         BaseDR = Number(retencion, "BaseDR"),
-                        TasaOCuotaDR = Number(retencion, "TasaOCuotaDR"),
+                        TasaOCuotaDR = Rate(retencion, "TasaOCuotaDR"),
                         ImporteDR = Number(retencion, "ImporteDR"),
                     });
                 }
@@ -336,7 +336,7 @@ public class StandardCfdiReader : ICfdiReader<Cfdi>
                     ImpuestoP = Text(traslado, "ImpuestoP"),
                     TipoFactorP = Text(traslado, "TipoFactorP"),
                     BaseP = Number(traslado, "BaseP"),
-                    TasaOCuotaP = Number(traslado, "TasaOCuotaP"),
+                    TasaOCuotaP = Rate(traslado, "TasaOCuotaP"),
                     ImporteP = Number(traslado, "ImporteP"),
                 });
             }
@@ -484,8 +484,12 @@ public class StandardCfdiReader : ICfdiReader<Cfdi>
         => element?.Attribute(attribute)?.Value ?? string.Empty;
 
     private decimal Number(XElement? element, string attribute)
+        => Math.Round(Rate(element, attribute), _decimals, MidpointRounding.AwayFromZero);
+
+    /// <summary>A number as written: tax rates are not rounded to the report's decimals.</summary>
+    private static decimal Rate(XElement? element, string attribute)
         => decimal.TryParse(Text(element, attribute), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal value)
-            ? Math.Round(value, _decimals, MidpointRounding.AwayFromZero)
+            ? value
             : 0;
 
     private static DateTime Date(XElement? element, string attribute)

@@ -146,7 +146,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
         {
             _ = SetProperty(ref _fechaFinal, value);
 
-            if (_fechaFinal.ToString().EndsWith(" 12:00:00 a. m."))
+            if (_fechaFinal.TimeOfDay == TimeSpan.Zero)
                 _ = SetProperty(ref _fechaFinal, _fechaFinal.AddHours(23).AddMinutes(59).AddSeconds(59));
 
             _webServiceSat.DownloadParameters.FinalDate = _fechaFinal.ToString("s");

@@ -145,7 +145,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
         set
         {
             SetProperty(ref _finalDate, value);
-            if (_finalDate.ToString().EndsWith(" 12:00:00 a. m."))
+            if (_finalDate.TimeOfDay == TimeSpan.Zero)
             {
                 var endOfDay = _finalDate.AddHours(23).AddMinutes(59).AddSeconds(59);
                 SetProperty(ref _finalDate, endOfDay);
@@ -677,7 +677,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
             request.RequestStatusCode = model.RequestStatusCode;
             request.PfxPath = model.PfxPath;
             request.PrivateKeyPassword = model.PrivateKeyPassword;
-            request.Message = model.Message;
+            request.Message = model.PackageMessage;
             request.DownloadPackages = new List<DownloadPackage>(model.DownloadPackages);
             request.DownloadRequestType = model.DownloadRequestType;
             request.RequestDate = model.RequestDate;
