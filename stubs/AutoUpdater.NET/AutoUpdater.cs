@@ -1,8 +1,9 @@
 // Stand-in for AutoUpdater.NET: Start reads the update XML (<item><version/><url/><mandatory/></item>) at the URL,
-// compares its version with the running program's and raises CheckForUpdateEvent, or raises it with the Error;
-// DownloadUpdate downloads the installer and starts it.
+// compares its version with the running program's and raises CheckForUpdateEvent, or raises it with the Error
+// (a failed download as a WebException, as the library does); DownloadUpdate downloads the installer and starts it.
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Xml.Linq;
@@ -68,6 +69,10 @@ public static class AutoUpdater
             args.DownloadURL = item.Element("url")?.Value.Trim() ?? string.Empty;
             args.Mandatory.Value = bool.TryParse(item.Element("mandatory")?.Value.Trim(), out bool mandatory) && mandatory;
             args.IsUpdateAvailable = Version.TryParse(args.CurrentVersion, out Version? current) && current > args.InstalledVersion;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            args.Error = new WebException(ex.Message, ex);
         }
         catch (Exception ex)
         {

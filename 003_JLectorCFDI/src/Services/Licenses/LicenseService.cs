@@ -6,22 +6,23 @@ using System.Text.Json;
 namespace DraleFen.JLectorCfdi.UI.WPF.Services.Licenses;
 
 /// <summary>
-/// Validates a licence token (a JWT signed with RS256) against the public key (PEM) that JCFDI_LICENSE_PUBLIC_KEY
-/// supplies. Without that key no token is valid.
+/// Validates a licence token (a JWT signed with RS256) against the public key (PEM) of the licence's signer.
+/// No key ships, so no token is valid.
 /// </summary>
 public class LicenseService : ILicenseService
 {
+	private const string PublicKey = "";
+
 	public ClaimsPrincipal? ValidateLocalToken(string jwtToken)
 	{
-		string? publicKey = Environment.GetEnvironmentVariable("JCFDI_LICENSE_PUBLIC_KEY");
 		string[] parts = jwtToken?.Split('.') ?? [];
-		if (string.IsNullOrWhiteSpace(publicKey) || parts.Length != 3)
+		if (string.IsNullOrWhiteSpace(PublicKey) || parts.Length != 3)
 			return null;
 
 		try
 		{
 			using RSA rsa = RSA.Create();
-			rsa.ImportFromPem(publicKey);
+			rsa.ImportFromPem(PublicKey);
 
 			using JsonDocument header = JsonDocument.Parse(FromBase64Url(parts[0]));
 			if (header.RootElement.GetProperty("alg").GetString() != "RS256"
@@ -58,7 +59,7 @@ public class LicenseService : ILicenseService
 
 	public bool IsRfcAuthorized(string jwtToken, string currentXmlRfc)
 		=> ValidateLocalToken(jwtToken)?.FindAll("rfc")
-			.Any(claim => claim.Value == "*" || string.Equals(claim.Value, currentXmlRfc, StringComparison.OrdinalIgnoreCase)) ?? false;
+			.Any(claim => string.Equals(claim.Value, currentXmlRfc, StringComparison.OrdinalIgnoreCase)) ?? false;
 
 	private static byte[] FromBase64Url(string value)
 	{
