@@ -1,7 +1,8 @@
 // Stand-in for the SAT's CFDI status service: it answers the SOAP "Consulta" that ConsultorEstatus posts
 // from the CFDI XML files of a folder, read once when it starts. A CFDI is found when its UUID, issuer and receiver RFC and total match
 // the request; it is "Cancelado" when its UUID is listed in the folder's cancelados.txt (one UUID a line),
-// else "Vigente"; an unknown one gets CodigoEstatus 602.
+// else "Vigente"; an unknown one gets CodigoEstatus 602. The same start serves the stand-ins of the SAT's CFDI portal
+// (PortalCfdiServer) and opinión de cumplimiento page (OpinionCumplimientoServer).
 using System.Globalization;
 using System.Security;
 using System.Xml.Linq;
@@ -26,6 +27,8 @@ public static class ConsultaCfdiServer
             string answer = Answer(await reader.ReadToEndAsync(), cfdiFolder, cfdiByUuid);
             return Results.Content(answer, "text/xml; charset=utf-8");
         });
+        PortalCfdiServer.Map(app, cfdiFolder, cfdiByUuid);
+        OpinionCumplimientoServer.Map(app, cfdiFolder);
 
         return app;
     }
@@ -45,10 +48,7 @@ public static class ConsultaCfdiServer
         if (cfdi is null)
             return Envelope("N - 602: Comprobante no encontrado.", "", "No Encontrado", "", "");
 
-        string uuid = values["id"];
-        string cancelledList = Path.Combine(cfdiFolder, CancelledListFile);
-        bool cancelled = File.Exists(cancelledList) && File.ReadLines(cancelledList)
-            .Any(line => string.Equals(line.Trim(), uuid, StringComparison.OrdinalIgnoreCase));
+        bool cancelled = IsCancelled(cfdiFolder, values["id"]);
 
         // Issued income above $1,000 needs the receiver's acceptance to be cancelled.
         bool withAcceptance = cfdi.Attribute("TipoDeComprobante")?.Value == "I" && Total(cfdi) > 1000;
@@ -61,7 +61,14 @@ public static class ConsultaCfdiServer
             "200");
     }
 
-    /// <summary>The CFDI of the folder by the UUID of their stamp.</summary>
+    internal static bool IsCancelled(string cfdiFolder, string uuid)
+    {
+        string cancelledList = Path.Combine(cfdiFolder, CancelledListFile);
+        return File.Exists(cancelledList) && File.ReadLines(cancelledList)
+            .Any(line => string.Equals(line.Trim(), uuid, StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>The CFDI of the folder by the UUID of their stamp, each with its file as base URI.</summary>
     private static Dictionary<string, XElement> ReadCfdi(string cfdiFolder)
     {
         Dictionary<string, XElement> cfdiByUuid = new(StringComparer.OrdinalIgnoreCase);
@@ -70,7 +77,7 @@ public static class ConsultaCfdiServer
             XElement root;
             try
             {
-                root = XDocument.Load(file).Root!;
+                root = XDocument.Load(file, LoadOptions.SetBaseUri).Root!;
             }
             catch (System.Xml.XmlException)
             {
@@ -90,11 +97,8 @@ public static class ConsultaCfdiServer
         if (!cfdiByUuid.TryGetValue(values.GetValueOrDefault("id") ?? string.Empty, out XElement? root))
             return null;
 
-        string? emisor = root.Elements().FirstOrDefault(e => e.Name.LocalName == "Emisor")?.Attribute("Rfc")?.Value;
-        string? receptor = root.Elements().FirstOrDefault(e => e.Name.LocalName == "Receptor")?.Attribute("Rfc")?.Value;
-
-        return emisor == values.GetValueOrDefault("re")
-            && receptor == values.GetValueOrDefault("rr")
+        return Rfc(root, "Emisor") == values.GetValueOrDefault("re")
+            && Rfc(root, "Receptor") == values.GetValueOrDefault("rr")
             // The client writes the total in its culture, whose decimal separator may be a comma.
             && decimal.TryParse(values.GetValueOrDefault("tt")?.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out decimal total)
             && total == Total(root)
@@ -102,7 +106,10 @@ public static class ConsultaCfdiServer
             : null;
     }
 
-    private static decimal Total(XElement cfdi)
+    internal static string? Rfc(XElement cfdi, string party)
+        => cfdi.Elements().FirstOrDefault(e => e.Name.LocalName == party)?.Attribute("Rfc")?.Value;
+
+    internal static decimal Total(XElement cfdi)
         => decimal.Parse(cfdi.Attribute("Total")?.Value ?? "0", CultureInfo.InvariantCulture);
 
     private static string Envelope(string codigoEstatus, string esCancelable, string estado, string estatusCancelacion, string validacionEfos)

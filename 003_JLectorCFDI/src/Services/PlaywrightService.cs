@@ -12,10 +12,11 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Services;
 /// </summary>
 public partial class PlaywrightService
 {
-	private const string PortalUrl = "https://portalcfdi.facturaelectronica.sat.gob.mx/";
-	private const string SentPage = PortalUrl + "ConsultaEmisor.aspx";
-	private const string ReceivedPage = PortalUrl + "ConsultaReceptor.aspx";
-	private const string LogoutUrl = PortalUrl + "logout.aspx?salir=y";
+	// JCFDI_SAT_PORTAL_URL points the browser at another portal (e.g. the stand-in in stubs/SatConsultaCfdi).
+	private static readonly string PortalUrl = Environment.GetEnvironmentVariable("JCFDI_SAT_PORTAL_URL") ?? "https://portalcfdi.facturaelectronica.sat.gob.mx/";
+	private static readonly string SentPage = PortalUrl + "ConsultaEmisor.aspx";
+	private static readonly string ReceivedPage = PortalUrl + "ConsultaReceptor.aspx";
+	private static readonly string LogoutUrl = PortalUrl + "logout.aspx?salir=y";
 
 	// Login form.
 	private const string RfcInput = "#rfc";

@@ -15,7 +15,8 @@ using UglyToad.PdfPig;
 namespace DraleFen.JLectorCfdi.UI.WPF.Views.OpinionDeCumplimiento;
 internal partial class DownloadOpinionCumplimientoViewModel : ViewModelBase
 {
-    private const string _satLoginUrl = "https://ptsc32d.clouda.sat.gob.mx/?/reporteOpinion32DContribuyente";
+    // JCFDI_SAT_OPINION_URL points the download at another page (e.g. the stand-in in stubs/SatConsultaCfdi).
+    private static readonly string _satLoginUrl = Environment.GetEnvironmentVariable("JCFDI_SAT_OPINION_URL") ?? "https://ptsc32d.clouda.sat.gob.mx/?/reporteOpinion32DContribuyente";
 
     [ObservableProperty]
     private ObservableCollection<ScheduledDownloadModel> _scheduledDownloads = [];
