@@ -48,7 +48,7 @@ public static class ConsultaCfdiServer
         if (cfdi is null)
             return Envelope("N - 602: Comprobante no encontrado.", "", "No Encontrado", "", "");
 
-        bool cancelled = IsCancelled(cfdiFolder, values["id"]);
+        bool cancelled = ListedLines(cfdiFolder, CancelledListFile).Contains(values["id"]);
 
         // Issued income above $1,000 needs the receiver's acceptance to be cancelled.
         bool withAcceptance = cfdi.Attribute("TipoDeComprobante")?.Value == "I" && Total(cfdi) > 1000;
@@ -61,11 +61,11 @@ public static class ConsultaCfdiServer
             "200");
     }
 
-    internal static bool IsCancelled(string cfdiFolder, string uuid)
+    /// <summary>The lines of a list of the folder (cancelados.txt, opiniones-negativas.txt), read on each request.</summary>
+    internal static HashSet<string> ListedLines(string cfdiFolder, string listFile)
     {
-        string cancelledList = Path.Combine(cfdiFolder, CancelledListFile);
-        return File.Exists(cancelledList) && File.ReadLines(cancelledList)
-            .Any(line => string.Equals(line.Trim(), uuid, StringComparison.OrdinalIgnoreCase));
+        string list = Path.Combine(cfdiFolder, listFile);
+        return new(File.Exists(list) ? File.ReadLines(list).Select(line => line.Trim()) : [], StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>The CFDI of the folder by the UUID of their stamp, each with its file as base URI.</summary>

@@ -57,9 +57,7 @@ public static class OpinionCumplimientoServer
             if (!_rfcByFolio.TryRemove(folio, out string? rfc))
                 return Results.NotFound();
 
-            string negatives = Path.Combine(cfdiFolder, NegativeListFile);
-            bool negative = File.Exists(negatives) && File.ReadLines(negatives)
-                .Any(line => string.Equals(line.Trim(), rfc, StringComparison.OrdinalIgnoreCase));
+            bool negative = ConsultaCfdiServer.ListedLines(cfdiFolder, NegativeListFile).Contains(rfc);
             return Results.File(Pdf(rfc, negative), "application/pdf", $"{rfc} Opinion.pdf");
         });
     }

@@ -190,6 +190,7 @@ public static class PortalCfdiServer
             if (found.Count == 0)
                 page.Append("<p>No existen registros que cumplan con los criterios de búsqueda ingresados.</p>");
 
+            HashSet<string> cancelled = ConsultaCfdiServer.ListedLines(cfdiFolder, ConsultaCfdiServer.CancelledListFile);
             page.Append($"<table id=\"{Prefix}tblResult\"><tr><th></th><th>Folio Fiscal</th><th>RFC Emisor</th><th>RFC Receptor</th><th>Fecha de Emisión</th><th>Total</th><th>Estado del Comprobante</th></tr>");
             foreach ((string key, XElement cfdi) in found.Take(RecordsLimit))
             {
@@ -197,7 +198,7 @@ public static class PortalCfdiServer
                 page.Append($"<tr><td><a name=\"BtnDescarga\" href=\"{Root}RecuperaCfdi.aspx?uuid={uuid}\">Descargar</a></td><td>{uuid}</td>"
                     + $"<td>{WebUtility.HtmlEncode(ConsultaCfdiServer.Rfc(cfdi, "Emisor"))}</td><td>{WebUtility.HtmlEncode(ConsultaCfdiServer.Rfc(cfdi, "Receptor"))}</td>"
                     + $"<td>{cfdi.Attribute("Fecha")?.Value}</td><td>${ConsultaCfdiServer.Total(cfdi).ToString("N2", CultureInfo.InvariantCulture)}</td>"
-                    + $"<td>{(ConsultaCfdiServer.IsCancelled(cfdiFolder, uuid) ? "Cancelado" : "Vigente")}</td></tr>");
+                    + $"<td>{(cancelled.Contains(uuid) ? "Cancelado" : "Vigente")}</td></tr>");
             }
             page.Append("</table>");
         }
