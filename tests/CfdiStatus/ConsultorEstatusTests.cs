@@ -47,4 +47,18 @@ public class ConsultorEstatusTests : IAsyncLifetime
 		Assert.Contains(100, progress.Values);
 		Assert.Equal(0, progress.Values[^1]);
 	}
+
+	[Fact]
+	public async Task The_progress_of_many_parallel_checks_rises_to_100()
+	{
+		List<Models.Cfdi> cfdis = await new StandardCfdiReader(6).ReadFromFolderAsync(TestData.CfdiFolder, CancellationToken.None);
+		cfdis = [.. Enumerable.Repeat(cfdis, 2500).SelectMany(c => c)];
+		ProgressRecorder progress = new();
+
+		await ConsultorEstatus.CheckCollectionStatusAsync(cfdis, CancellationToken.None, progress);
+
+		Assert.Equal(cfdis.Count + 1, progress.Values.Count);
+		Assert.Equal(progress.Values.SkipLast(1).Order(), progress.Values.SkipLast(1));
+		Assert.Equal(100, progress.Values[^2]);
+	}
 }

@@ -55,11 +55,30 @@ public class PdfTests
 	}
 
 	[Fact]
+	public async Task A_folio_with_a_slash_stays_in_the_folder_and_each_withholding_rate_has_its_line()
+	{
+		string xml = Path.Combine(TestData.NewFolder(), "ingreso.xml");
+		File.WriteAllText(xml, File.ReadAllText(TestData.CfdiFile("ingreso-4.0.xml")).Replace("Folio=\"101\"", "Folio=\"A/101\"").Replace(
+			"Importe=\"80.00\"/>\n        </cfdi:Traslados>",
+			"Importe=\"80.00\"/>\n        </cfdi:Traslados><cfdi:Retenciones><cfdi:Retencion Base=\"500.00\" Impuesto=\"001\" TipoFactor=\"Tasa\" TasaOCuota=\"0.012500\" Importe=\"6.25\"/></cfdi:Retenciones>"));
+		string pdfFolder = TestData.NewFolder();
+
+		await PdfCreator.Create().CreateFromFile(xml, pdfFolder).RunAsync();
+
+		string pdf = Assert.Single(Directory.GetFiles(pdfFolder));
+		Assert.Equal(Name("A_101", 1640m, IngresoUuid) + ".pdf", Path.GetFileName(pdf));
+		string text = Text(pdf);
+		Assert.Contains($"ISR 10%: {100m:#,##0.00}", text);
+		Assert.Contains($"ISR {1.25m:#,##0.##}%: {6.25m:#,##0.00}", text);
+	}
+
+	[Fact]
 	public async Task Payment_and_payroll_pdfs_show_their_complements()
 	{
 		string pdfFolder = TestData.NewFolder();
-		await PdfCreator.Create().CreateFromFile(TestData.CfdiFile("pago-2.0.xml"), pdfFolder).RunAsync();
-		await PdfCreator.Create().CreateFromFile(TestData.CfdiFile("nomina-1.2.xml"), pdfFolder).RunAsync();
+		IPathSelectionStage pagoCreator = PdfCreator.Create(), nominaCreator = PdfCreator.Create();
+		await pagoCreator.CreateFromFile(TestData.CfdiFile("pago-2.0.xml"), pdfFolder).RunAsync();
+		await nominaCreator.CreateFromFile(TestData.CfdiFile("nomina-1.2.xml"), pdfFolder).RunAsync();
 
 		string pago = Text(Directory.GetFiles(pdfFolder, "*F-55*").Single());
 		Assert.Contains("Complemento de Pagos", pago);
@@ -73,6 +92,7 @@ public class PdfTests
 		Assert.Contains("Sueldo", nomina);
 		Assert.Contains("IMSS", nomina);
 		Assert.Contains("Subsidio para el empleo", nomina);
+		Assert.Contains("|2024-03-31T08:05:00|", nomina);
 	}
 
 	[Fact]
@@ -80,12 +100,16 @@ public class PdfTests
 	{
 		string xmlFolder = TestData.FolderWith("egreso-3.3.xml");
 		File.Copy(TestData.CfdiFile("ingreso-4.0.xml"), Path.Combine(xmlFolder, IngresoUuid + ".xml"));
+		// Named by the egreso's folio, not by a UUID: no PDF gets it beside it.
+		File.Copy(TestData.CfdiFile("pago-2.0.xml"), Path.Combine(xmlFolder, "F-7.xml"));
 		string pdfFolder = TestData.NewFolder();
 
 		await new PdfGenerator(xmlFolder, pdfFolder).CopyXml().GeneratePdfAsync();
 
-		Assert.Equal(2, Directory.GetFiles(pdfFolder, "*.pdf").Length);
-		Assert.True(File.Exists(Path.Combine(pdfFolder, Name("101", 1640m, IngresoUuid) + ".xml")));
-		Assert.Contains("Descuento por pronto pago", Text(Directory.GetFiles(pdfFolder, "*F-7*.pdf").Single()));
+		Assert.Equal(3, Directory.GetFiles(pdfFolder, "*.pdf").Length);
+		Assert.Equal([Path.Combine(pdfFolder, Name("101", 1640m, IngresoUuid) + ".xml")], Directory.GetFiles(pdfFolder, "*.xml"));
+		string egreso = Text(Directory.GetFiles(pdfFolder, "*F-7*.pdf").Single());
+		Assert.Contains("Descuento por pronto pago", egreso);
+		Assert.Contains("|2024-03-20T09:01:10|", egreso);
 	}
 }

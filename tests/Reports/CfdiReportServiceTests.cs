@@ -1,4 +1,8 @@
+using System.Data;
 using DraleFen.JLectorCfdi.Application.Services.Reports;
+using DraleFen.JLectorCfdi.Reports;
+using DraleFen.JLectorCfdi.Reports.Formats;
+using DraleFen.JLectorCfdi.Reports.Helpers;
 using OfficeOpenXml;
 
 namespace DraleFen.JLectorCfdi.Tests.Reports;
@@ -33,6 +37,43 @@ public class CfdiReportServiceTests
 
 		Dictionary<string, object> pago = Row(report.Workbook.Worksheets["Pagos"], 1, "Docto. Rel: UUID", IngresoUuid);
 		Assert.Equal((1640.0, 0.0), (Number(pago["Docto. Rel: Pagado"]), Number(pago["Docto. Rel: Saldo Insoluto"])));
+		ExcelWorksheet payments = report.Workbook.Worksheets["Pagos"];
+		int tipo = Headers(payments, 1).IndexOf("Tipo") + 1;
+		Assert.Equal(["Trasladado", "Retenido"], Enumerable.Range(2, payments.Dimension.End.Row - 1).Select(r => $"{payments.Cells[r, tipo].Value}"));
+	}
+
+	[Fact]
+	public async Task Payroll_and_payments_replace_their_sheets_in_an_existing_workbook_named_in_capitals()
+	{
+		List<Models.Cfdi> cfdis = await new StandardCfdiReader(6).ReadFromFolderAsync(TestData.FolderWith("pago-2.0.xml", "nomina-1.2.xml"), CancellationToken.None);
+		string filename = Path.Combine(TestData.NewFolder(), "REPORTE.XLSX");
+		CfdiExcelReport excelReport = new();
+
+		for (int i = 0; i < 2; i++)
+		{
+			await excelReport.ExportPayrollAsync(filename, "Nómina", cfdis);
+			await excelReport.ExportPaymentsAsync(filename, "Pagos", cfdis);
+		}
+
+		Assert.Empty(excelReport.Exceptions);
+		using ExcelPackage report = new(new FileInfo(filename));
+		Assert.Equal(["Nómina", "Pagos"], report.Workbook.Worksheets.Select(w => w.Name));
+	}
+
+	[Fact]
+	public void A_missing_column_is_skipped_when_formatting_and_rounding()
+	{
+		using ExcelPackage package = new();
+		ExcelWorksheet sheet = package.Workbook.Worksheets.Add("Hoja");
+		sheet.Cells["A1"].Value = "Total";
+		sheet.Cells["A2"].Value = 1640m;
+		CfdiExcelReportHelpers.ChangeColumnFormatToAccountingFormat("ISR Retenido", sheet);
+
+		DataTable table = new();
+		table.Rows.Add();
+		DataTableInvoicesReaderFormat format = new(table);
+		format.RoundColumns(2);
+		Assert.Contains("Column \"Total\" cannot be rounded.", format.Exceptions);
 	}
 
 	[Fact]

@@ -45,7 +45,7 @@ public class PdfCreator : IPathSelectionStage, IParametersSelectionStage
     public IParametersSelectionStage CopyXml(bool copyXml = true)
     {
         _copyXml = copyXml;
-        return _pdfCreator!;
+        return this;
     }
 
     public IParametersSelectionStage CreateFromFolder(string folderPath, string destination)
@@ -55,7 +55,7 @@ public class PdfCreator : IPathSelectionStage, IParametersSelectionStage
         _folderPath = folderPath;
         _destination = destination;
 
-        return _pdfCreator!;
+        return this;
     }
 
     public IParametersSelectionStage CreateFromFile(string filename, string destination)
@@ -65,7 +65,7 @@ public class PdfCreator : IPathSelectionStage, IParametersSelectionStage
         _filename = filename;
         _destination = destination;
 
-        return _pdfCreator!;
+        return this;
     }
 
     public async Task<IReadOnlyList<Cfdi>> ReadCfdisAsync(
@@ -131,10 +131,10 @@ public class PdfCreator : IPathSelectionStage, IParametersSelectionStage
         {
             token.ThrowIfCancellationRequested();
 
-            string destinationFilename = Path.Combine(_destination,
+            string destinationFilename = Path.Combine(_destination, string.Join("_", (
             $"{cfdi.Emisor.RFC} - {cfdi.Receptor.RFC} - " +
             $"F-{cfdi.Comprobante.Folio} - {cfdi.Comprobante.Total:#,##0.00} - " +
-            $"{cfdi.UUID.ToUpper()}");
+            $"{cfdi.UUID.ToUpper()}").Split(Path.GetInvalidFileNameChars())));
 
             var document = new CfdiDocument(cfdi);
             await Task
@@ -160,10 +160,10 @@ public class PdfCreator : IPathSelectionStage, IParametersSelectionStage
 
         var cfdi = _readCfdis[0];
 
-        string destinationFilename = Path.Combine(_destination,
+        string destinationFilename = Path.Combine(_destination, string.Join("_", (
             $"{cfdi.Emisor.RFC} - {cfdi.Receptor.RFC} - " +
             $"F-{cfdi.Comprobante.Folio} - {cfdi.Comprobante.Total:#,##0.00} - " +
-            $"{cfdi.UUID.ToUpper()}");
+            $"{cfdi.UUID.ToUpper()}").Split(Path.GetInvalidFileNameChars())));
 
         var document = new CfdiDocument(cfdi);
         await Task.Run(() => document.GeneratePdf($"{destinationFilename}.pdf"), token);

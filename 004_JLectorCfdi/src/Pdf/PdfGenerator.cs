@@ -39,7 +39,7 @@ public class PdfGenerator(
         actualProcess?.Invoke("Creando representación impresa...");
         token.ThrowIfCancellationRequested();
 
-        double actualProgress = 1;
+        int actualProgress = 0;
 
         int totalTasks = listCfdis.Count;
 
@@ -50,14 +50,15 @@ public class PdfGenerator(
                 await Task
                     .Run(() =>
                         new CfdiDocument(cfdi)
-                            .GeneratePdf(Path.Combine(_pdfFolder,
+                            .GeneratePdf(Path.Combine(_pdfFolder, string.Join("_", (
                                 $"{cfdi.Emisor.RFC} - {cfdi.Receptor.RFC} - " +
                                 $"F-{cfdi.Comprobante.Folio} - {cfdi.Comprobante.Total:#,##0.00} - " +
-                                $"{cfdi.UUID.ToUpper()}.pdf"))
+                                $"{cfdi.UUID.ToUpper()}.pdf").Split(Path.GetInvalidFileNameChars()))))
                     , c)
                     .ConfigureAwait(false);
 
-                progress?.Report(Math.Round((actualProgress++) / totalTasks * 100, MidpointRounding.AwayFromZero));
+                lock (listCfdis)
+                    progress?.Report(Math.Round((double)++actualProgress / totalTasks * 100, MidpointRounding.AwayFromZero));
             }
         );
 
@@ -105,14 +106,14 @@ public class PdfGenerator(
     {
         if (!_copyXml) return;
 
-        var pdfFiles = Directory.GetFiles(_pdfFolder, "*.pdf");
+        var pdfFiles = Directory.GetFiles(_pdfFolder, "*.pdf")
+            .ToLookup(pdfName => Path.GetFileNameWithoutExtension(pdfName).Split(" - ")[^1], StringComparer.OrdinalIgnoreCase);
         var xmlFiles = Directory.GetFiles(_xmlFolder, "*.xml");
 
         foreach (var xml in xmlFiles)
         {
             var uuid = Path.GetFileNameWithoutExtension(xml);
-            var pdfName = pdfFiles.FirstOrDefault(pdfName => pdfName
-                .Contains(uuid, StringComparison.OrdinalIgnoreCase));
+            var pdfName = pdfFiles[uuid].FirstOrDefault();
 
             if (!string.IsNullOrEmpty(pdfName))
             {

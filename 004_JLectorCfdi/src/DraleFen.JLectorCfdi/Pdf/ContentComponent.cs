@@ -168,7 +168,7 @@ internal class ContentComponent : IComponent
                     .Bold().FontSize(5.2f);
                     x.Span($"||{_cfdi.Comprobante.VersionTimbreFiscalDigital}|" +
                     $"{_cfdi.UUID}|" +
-                    $"{_cfdi.Comprobante.FechaTimbrado:yyyy-MM-ddTH:mm:ss}|" +
+                    $"{_cfdi.Comprobante.FechaTimbrado:yyyy-MM-ddTHH:mm:ss}|" +
                     $"{_cfdi.Comprobante.RfcProvCertif}" +
                     $"{(!string.IsNullOrEmpty(_cfdi.Comprobante.Leyenda) ? "|" + _cfdi.Comprobante.Leyenda : string.Empty)}" +
                     $"|{_cfdi.Comprobante.SelloCFD}|" +
@@ -434,11 +434,12 @@ internal class ContentComponent : IComponent
                 {
                     var retenciones = _cfdi.Conceptos
                         .SelectMany(x => x.Impuestos.Retenciones)
-                        .DistinctBy(x => x.Impuesto)
+                        .DistinctBy(x => (x.Impuesto, x.TasaOCuota))
                         .ToList();
                     foreach (var tax in retenciones)
                     {
-                        var sum = _cfdi.Conceptos.GetImporteImpuesto(tax.Impuesto, tax.TasaOCuota, Imptos.Retenidos);
+                        var sum = _cfdi.Conceptos.SelectMany(x => x.Impuestos.Retenciones)
+                            .Where(x => x.Impuesto == tax.Impuesto && x.TasaOCuota == tax.TasaOCuota).Sum(x => x.Importe);
                         cd.Item().Row(rd =>
                         {
                             rd.RelativeItem(1).Text($"{_cat.Impuesto[tax.Impuesto]} {tax.TasaOCuota * 100:#,##0.##}%: ").Bold();
@@ -468,7 +469,7 @@ internal class ContentComponent : IComponent
                     .Bold().FontSize(5.2f);
                     x.Span($"||{_cfdi.Comprobante.VersionTimbreFiscalDigital}|" +
                     $"{_cfdi.UUID}|" +
-                    $"{_cfdi.Comprobante.FechaTimbrado:yyyy-MM-ddTH:mm:ss}|" +
+                    $"{_cfdi.Comprobante.FechaTimbrado:yyyy-MM-ddTHH:mm:ss}|" +
                     $"{_cfdi.Comprobante.RfcProvCertif}" +
                     $"{(!string.IsNullOrEmpty(_cfdi.Comprobante.Leyenda) ? "|" + _cfdi.Comprobante.Leyenda : string.Empty)}" +
                     $"|{_cfdi.Comprobante.SelloCFD}|" +

@@ -219,6 +219,7 @@ namespace DraleFen.JLectorCfdi.Reports
         private async Task SavePayrollToExcelFile(string fileName, string workSheetName, List<Cfdi> cfdis)
         {
             using var excel = new ExcelPackage(new FileInfo(fileName));
+            if (excel.Workbook.Worksheets[workSheetName] != null) excel.Workbook.Worksheets.Delete(workSheetName);
             using var workSheet = excel.Workbook.Worksheets.Add(workSheetName);
 
             var payrollCfdis = cfdis.Where(cfdi => cfdi.EsNomina).ToList();
@@ -269,6 +270,7 @@ namespace DraleFen.JLectorCfdi.Reports
         private async Task SavePaymentsToExcelFile(string fileName, string workSheetName, List<Cfdi> cfdis)
         {
             using var excel = new ExcelPackage(new FileInfo(fileName));
+            if (excel.Workbook.Worksheets[workSheetName] != null) excel.Workbook.Worksheets.Delete(workSheetName);
             using var workSheet = excel.Workbook.Worksheets.Add(workSheetName);
 
             var paymentsCfdis = cfdis.Where(cfdi => cfdi.Comprobante.TipoComprobante == "Pago").ToList();
@@ -347,7 +349,7 @@ namespace DraleFen.JLectorCfdi.Reports
         {
             var flag = true;
 
-            if (string.IsNullOrEmpty(filename) || !new FileInfo(filename).FullName.EndsWith(".xlsx", StringComparison.CurrentCulture))
+            if (string.IsNullOrEmpty(filename) || !new FileInfo(filename).FullName.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
             {
                 Exceptions.Add("El archivo no se puede guardar " +
                     "porque la ruta no está especificada correctamente.");

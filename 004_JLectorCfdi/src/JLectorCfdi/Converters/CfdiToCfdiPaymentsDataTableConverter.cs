@@ -75,7 +75,7 @@ namespace DraleFen.JLectorCfdi.Converters
 
                         for (var l = 0; l < paym.DocumentosRelacionados[k].ImpuestosDR.RetencionesDR.Count; l++)
                         {
-                            if (l > 0)
+                            if (l > 0 || paym.DocumentosRelacionados[k].ImpuestosDR.TrasladosDR.Count > 0)
                                 row = dt.Rows.Add();
 
                             AddFieldsAlwaysPresent(j, payment, row);

@@ -19,7 +19,7 @@ public class Conceptos : IEnumerable<Concepto>
 	public Concepto this[int index]
 	{
 		get { return _conceptos[index]; }
-		set { _conceptos.Insert(index, value); }
+		set { _conceptos[index] = value; }
 	}
 
 	public IEnumerator<Concepto> GetEnumerator()

@@ -48,7 +48,7 @@ public class ConsultorEstatus
             return;
         }
 
-        double actualProgress = 1;
+        int actualProgress = 0;
         int totalTasks = cfdis.Count;
         ParallelOptions options = new()
         {
@@ -59,7 +59,8 @@ public class ConsultorEstatus
         await Parallel.ForEachAsync(cfdis, options, async (cfdi, ct) =>
         {
             await TryToGetStatusAsync(cfdi, token);
-            progress?.Report(Math.Round(actualProgress++ / totalTasks * 100, MidpointRounding.AwayFromZero));
+            lock (options)
+                progress?.Report(Math.Round((double)++actualProgress / totalTasks * 100, MidpointRounding.AwayFromZero));
 
         });
 

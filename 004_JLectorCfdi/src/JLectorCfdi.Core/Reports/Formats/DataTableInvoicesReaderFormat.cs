@@ -122,7 +122,7 @@ public class DataTableInvoicesReaderFormat : ICfdiFormat
                 row.SetField(columnName, Math.Round(row.Field<decimal>(columnName), decimals, midpointRounding));
             }
         }
-        catch (IndexOutOfRangeException)
+        catch (ArgumentException)
         {
             Exceptions.Add("Column \"" + columnName + "\" cannot be rounded.");
         }

@@ -12,7 +12,7 @@ public static class CfdiExcelReportHelpers
     {
         var column = worksheet.Cells[1, 1, 10, worksheet.Dimension.End.Column]
             .AsEnumerable()
-            .FirstOrDefault(x => string.Equals((string)x.Value, columnName, StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(x => string.Equals(x.Value as string, columnName, StringComparison.OrdinalIgnoreCase));
 
         if (column == null)
             return;
