@@ -12,27 +12,31 @@ public class CfdiDatabaseContext:DbContext
     public DbSet<RelacionCfdi> RelacionesCfdi{get;set;}
     public DbSet<CfdiSetting> CfdiSettings{get;set;}
 
+    // Each context keeps the database it was created for, whatever other contexts are created after it.
+    private readonly string _databaseFilename;
+
     public CfdiDatabaseContext()
     {
         if((String.IsNullOrEmpty(DatabasePath.UserDatabaseFilename)))
         {
             ConstructConnectionString("JUsuarioCFDI.db");
         }
+        _databaseFilename = DatabasePath.UserDatabaseFilename;
     }
     
     public CfdiDatabaseContext(JDownloadUser user)
     {
-        ConstructConnectionString(user.RFC+".db");
+        _databaseFilename = ConstructConnectionString(user.RFC+".db");
     }
-    private static void ConstructConnectionString(string database)
+    private static string ConstructConnectionString(string database)
     {
         string userDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\JdeJabali\JDescargaCFDI\";
         Directory.CreateDirectory(userDirectory);
-        DatabasePath.UserDatabaseFilename = Path.Join(userDirectory, database);
+        return DatabasePath.UserDatabaseFilename = Path.Join(userDirectory, database);
     }
 
     protected override void OnConfiguring(DbContextOptionsBuilder options)
-        => options.UseSqlite("Data Source="+DatabasePath.UserDatabaseFilename);
+        => options.UseSqlite("Data Source="+_databaseFilename);
     
     protected override void OnModelCreating(ModelBuilder builder)
     {

@@ -54,6 +54,15 @@ public class CfdiServiceTests
 	}
 
 	[Fact]
+	public void A_context_opens_the_database_of_its_own_user()
+	{
+		using CfdiDatabaseContext first = new(new JDownloadUser { RFC = "PRI010101AAA" });
+		using CfdiDatabaseContext second = new(new JDownloadUser { RFC = "SEG010101AAA" });
+
+		Assert.EndsWith("PRI010101AAA.db", first.Database.GetConnectionString());
+	}
+
+	[Fact]
 	public async Task The_last_update_is_kept()
 	{
 		JDownloadUser user = new() { RFC = "LST010101AAA" };

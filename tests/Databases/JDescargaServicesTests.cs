@@ -27,6 +27,7 @@ public class JDescargaServicesTests
 		Assert.DoesNotContain(await UsersService.GetUsersAsync(), u => u.RFC == "AAA010101AAA");
 		Assert.Null(TestEnvironment.FindDatabase("AAA010101AAA.db"));
 		Assert.Equal((false, "El usuario no existe."), await UsersService.DeleteUserAsync("AAA010101AAA"));
+		Assert.Null(TestEnvironment.FindDatabase("AAA010101AAA.db"));
 	}
 
 	[Fact]

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -30,7 +31,8 @@ public class MaterialDatePicker : DatePicker
 	{
 		if (GetTemplateChild("PART_TextBox") is DatePickerTextBox textBox)
 		{
-			var watermarkProperty = typeof(DatePickerTextBox).GetProperty("Watermark");
+			// Watermark es interna de DatePickerTextBox.
+			var watermarkProperty = typeof(DatePickerTextBox).GetProperty("Watermark", BindingFlags.NonPublic | BindingFlags.Instance);
 			watermarkProperty?.SetValue(textBox, WatermarkText);
 		}
 	}

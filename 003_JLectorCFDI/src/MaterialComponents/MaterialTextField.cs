@@ -58,7 +58,7 @@ public class MaterialTextField : TextBox
 	public override void OnApplyTemplate()
 	{
 		base.OnApplyTemplate();
-		OnTextChanged(new TextChangedEventArgs(TextChangedEvent, UndoAction.None));
+		HasText = !string.IsNullOrEmpty(Text);
 	}
 
 	protected override void OnTextChanged(TextChangedEventArgs e)

@@ -26,5 +26,13 @@ namespace DraleFen.JLectorCfdi.Models
         {
             return string.Join(", ", Conceptos.GetErrores());
         }
+
+        /// <summary>A copy with its own Comprobante, whose amounts can change without touching this CFDI.</summary>
+        public Cfdi Clone()
+        {
+            var cfdi = (Cfdi)MemberwiseClone();
+            cfdi.Comprobante = Comprobante.Clone();
+            return cfdi;
+        }
     }
 }

@@ -29,4 +29,6 @@ public class Comprobante
     public string SelloCFD { get; set; } = string.Empty;
     public string NoCertificadoSAT { get; set; } = string.Empty;
     public string SelloSAT { get; set; } = string.Empty;
+
+    public Comprobante Clone() => (Comprobante)MemberwiseClone();
 }

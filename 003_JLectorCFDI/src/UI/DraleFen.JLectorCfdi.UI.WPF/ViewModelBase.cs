@@ -53,12 +53,26 @@ public abstract partial class ViewModelBase : ObservableObject, INavigationServi
 			ViewModelBase viewModel = ViewModelLocator.Instance.Find(viewModelName);
 			CurrentViewModel = viewModel;
 			CurrentViewModel.NavigationChanged += this.OnNavigationChanged;
-			await CurrentViewModel.OnLoadAsync();
-		});
+			try
+			{
+				await CurrentViewModel.OnLoadAsync();
+			}
+			catch (Exception ex)
+			{
+				ShowError(ex.Message);
+			}
+		}).Task.Unwrap();
 	}
 
 	private async void OnNavigationChanged(object? sender, ViewModelNavigationEventArgs e)
 	{
+		// La navegación a la ventana principal pasa hacia arriba hasta llegar a ella.
+		if (e.IsNavigationOnMainWindow && this is not MainWindowViewModel)
+		{
+			RaiseNavigationChanged(e);
+			return;
+		}
+
 		await System.Windows.Application.Current.Dispatcher.Invoke(async () =>
 		{
 			if (CurrentViewModel is not null)

@@ -30,7 +30,8 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.CfdiDownloader
 
         public ScheduleDownloadsViewModel()
         {
-            _ = Task.Run(LoadSchedulesAsync);
+            _ = Task.Run(LoadSchedulesAsync).ContinueWith(task => ShowError($"Error al cargar la agenda:\n\r{task.Exception!.GetBaseException().Message}"),
+                TaskContinuationOptions.OnlyOnFaulted);
             ReturnToCfdiDownloaderView += async (_, _) => await NavigateFromChildViewModelAsync(nameof(CfdiDownloaderViewModel));
         }
 
@@ -133,9 +134,7 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.CfdiDownloader
                     isValid = false;
                 }
 
-                var pfx = new FileInfo(scheduledDownload.PfxRoute);
-
-                if (!pfx.Exists || pfx.Extension != ".pfx")
+                if (!File.Exists(scheduledDownload.PfxRoute) || !string.Equals(Path.GetExtension(scheduledDownload.PfxRoute), ".pfx", StringComparison.OrdinalIgnoreCase))
                 {
                     scheduledDownload.Message += "El archivo .pfx no es válido.\n\r";
                     isValid = false;
@@ -147,15 +146,12 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.CfdiDownloader
                     isValid = false;
                 }
 
-                var issuedWorkbook = new FileInfo(scheduledDownload.IssuedExcelWorkbookRoute);
+                var issuedWorkbookExtension = Path.GetExtension(scheduledDownload.IssuedExcelWorkbookRoute).ToLowerInvariant();
 
-                if (!issuedWorkbook.Exists)
+                if (issuedWorkbookExtension is not (".xls" or ".xlsx" or ".xlsm"))
                 {
-                    if (issuedWorkbook.Extension is not (".xls" or ".xlsx" or ".xlsm"))
-                    {
-                        scheduledDownload.Message += "La ruta del libro para guardar el reporte de CFDI emitidos no es válida.\n\r";
-                        isValid = false;
-                    }
+                    scheduledDownload.Message += "La ruta del libro para guardar el reporte de CFDI emitidos no es válida.\n\r";
+                    isValid = false;
                 }
 
                 if (string.IsNullOrEmpty(scheduledDownload.IssuedSheet))
@@ -164,15 +160,12 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.CfdiDownloader
                     isValid = false;
                 }
 
-                var receivedWorkbook = new FileInfo(scheduledDownload.ReceivedExcelWorkbookRoute);
+                var receivedWorkbookExtension = Path.GetExtension(scheduledDownload.ReceivedExcelWorkbookRoute).ToLowerInvariant();
 
-                if (!receivedWorkbook.Exists)
+                if (receivedWorkbookExtension is not (".xls" or ".xlsx" or ".xlsm"))
                 {
-                    if (receivedWorkbook.Extension is not (".xls" or ".xlsx" or ".xlsm"))
-                    {
-                        scheduledDownload.Message += "La ruta del libro para guardar el reporte de CFDI recibidos no es válida.\n\r";
-                        isValid = false;
-                    }
+                    scheduledDownload.Message += "La ruta del libro para guardar el reporte de CFDI recibidos no es válida.\n\r";
+                    isValid = false;
                 }
 
                 if (string.IsNullOrEmpty(scheduledDownload.ReceivedSheet))
@@ -198,8 +191,7 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.CfdiDownloader
                     scheduledDownload.Message += "No se pudo extraer la vigencia del archivo .pfx\n\r";
                     isValid = false;
                 }
-
-                if (DateTime.Now > expDate)
+                else if (DateTime.Now > expDate)
                 {
                     scheduledDownload.Message += "Precaución: El certificado caducó.\n\r";
                     isValid = false;
@@ -260,15 +252,30 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.CfdiDownloader
             }
 
             var saved = 0;
+            var deleted = false;
+            List<ScheduledDownload> previousDownloads = [];
             try
             {
-                await ScheduledDownloadsService.DeleteAllScheduledDownloadsAsync();
+                previousDownloads = await ScheduledDownloadsService.GetAllScheduledDownloadsAsync();
+
+                deleted = await ScheduledDownloadsService.DeleteAllScheduledDownloadsAsync();
 
                 saved = await ScheduledDownloadsService.SaveAllScheduledDownloads(downloads);
             }
             catch (Exception ex)
             {
                 ShowError($"Error. No se guardó la agenda:\n\r{ex.Message}");
+
+                // Se restaura la agenda anterior.
+                try
+                {
+                    if (deleted)
+                        await ScheduledDownloadsService.SaveAllScheduledDownloads(previousDownloads);
+                }
+                catch (Exception)
+                {
+                    ShowError("No se pudo restaurar la agenda anterior.");
+                }
             }
 
             if (saved > 0)

@@ -26,7 +26,7 @@ internal partial class XmlExtractionViewModel : ViewModelBase
     {
         if (string.IsNullOrEmpty(ZipFilename)
                || !File.Exists(ZipFilename)
-               || Path.GetExtension(ZipFilename) != ".zip")
+               || !string.Equals(Path.GetExtension(ZipFilename), ".zip", StringComparison.OrdinalIgnoreCase))
         {
             ShowWarning("Por favor seleccione un archivo zip válido.");
 
@@ -40,7 +40,8 @@ internal partial class XmlExtractionViewModel : ViewModelBase
             return;
         }
 
-        var xmlTempFolderPath = DestinationRoute + @"\temp";
+        // Carpeta temporal nueva: no toma ninguna carpeta del usuario ni archivos de un intento anterior.
+        var xmlTempFolderPath = Path.Combine(DestinationRoute, Path.GetRandomFileName());
 
         if (!TryCreateDirectories(xmlTempFolderPath, DestinationRoute))
             return;
@@ -51,8 +52,6 @@ internal partial class XmlExtractionViewModel : ViewModelBase
 
             await CopyAndRenameXmlAsync(xmlTempFolderPath, DestinationRoute);
 
-            Directory.Delete(xmlTempFolderPath, true);
-
             Process.Start(new ProcessStartInfo(DestinationRoute) { UseShellExecute = true });
 
             ShowSuccess("XML descomprimidos y renombrados exitosamente.");
@@ -60,6 +59,10 @@ internal partial class XmlExtractionViewModel : ViewModelBase
         catch (Exception ex)
         {
             ShowError(ex.Message);
+        }
+        finally
+        {
+            Directory.Delete(xmlTempFolderPath, true);
         }
     }
 

@@ -226,8 +226,7 @@ internal partial class ControlPanelViewModel : ViewModelBase
         AvailableYears = new ObservableCollection<int>(years);
 
         // Se selecciona automáticamente el año más reciente.
-        if (AvailableYears.Count > 0)
-            SelectedYear = AvailableYears.First();
+        SelectedYear = AvailableYears.Count > 0 ? AvailableYears.First() : null;
 
         // Si no hay meses disponibles, se ocultan todos
         if (SelectedYear is null)
@@ -742,6 +741,9 @@ internal partial class ControlPanelViewModel : ViewModelBase
             ChangeActualProcess("Exportando a Excel...");
 
             string? reportRoute = PathPicker.ShowSaveFileDialog("Seleccione la ruta para guardar el reporte de Excel", "Libro de Excel (*.xlsx)|*.xlsx");
+            if (string.IsNullOrEmpty(reportRoute))
+                return;
+
             var reportSettings = new CfdiReportSettings
             {
                 SelectedReportType = "Reporte de los CFDI con conversión a MXN",
@@ -796,7 +798,16 @@ internal partial class ControlPanelViewModel : ViewModelBase
             return;
 
         ChangeActualProcess("Exportando a Excel...");
-        File.Delete(reportRoute);
+        try
+        {
+            File.Delete(reportRoute);
+        }
+        catch (Exception ex)
+        {
+            ChangeActualProcess(string.Empty);
+            ShowError("Error al generar el reporte: " + ex.Message);
+            return;
+        }
         CfdiExcelReport report = new();
         await report.ExportPaymentsAsync(reportRoute, "Pagos", [.. CfdiLoaded]);
         ChangeActualProcess(string.Empty);
@@ -851,7 +862,7 @@ internal partial class ControlPanelViewModel : ViewModelBase
             && string.IsNullOrWhiteSpace(x.InformacionGlobal.Periodicidad)
             && x.Estatus == "Vigente"
         )
-        .ToDictionary(x => x.UUID);
+        .ToDictionary(x => x.UUID, StringComparer.OrdinalIgnoreCase);
 
         var pagos = CfdiLoaded
             .Where(x => string.Equals(x.Comprobante.TipoComprobante, "Pago", StringComparison.OrdinalIgnoreCase) && x.Estatus == "Vigente")
@@ -887,6 +898,7 @@ internal partial class ControlPanelViewModel : ViewModelBase
 
                 // DoctoRelacionado -> CFDI
 
+                facturaPpd = facturaPpd.Clone();
                 facturaPpd.Comprobante.Importe = 0m;
                 facturaPpd.Comprobante.Descuento = 0m;
                 facturaPpd.Comprobante.Subtotal = 0m;
@@ -899,17 +911,20 @@ internal partial class ControlPanelViewModel : ViewModelBase
         // Lista de todos los CFDI para generar el reporte
         List<Cfdi> repo = [.. ingresos, .. globales, .. facturasRelacionadas];
 
-        if (repo is null || repo.Count == 0)
-        {
-            ShowInfo("No hay CFDI del periodo para reportar.");
-            return;
-        }
-
         try
         {
+            if (repo is null || repo.Count == 0)
+            {
+                ShowInfo("No hay CFDI del periodo para reportar.");
+                return;
+            }
+
             ChangeActualProcess("Exportando a Excel...");
 
             string? reportRoute = PathPicker.ShowSaveFileDialog("Seleccione la ruta para guardar el reporte de Excel", "Libro de Excel (*.xlsx)|*.xlsx");
+            if (string.IsNullOrEmpty(reportRoute))
+                return;
+
             var reportSettings = new CfdiReportSettings
             {
                 SelectedReportType = "Reporte de los CFDI con conversión a MXN",
@@ -972,73 +987,86 @@ internal partial class ControlPanelViewModel : ViewModelBase
         Progress<double> progress = new();
         progress.ProgressChanged += ChangeProgress;
 
-        ConcurrentBag<ManagedJCfdi> managedJCfdis = [];
-        ConcurrentBag<RelacionCfdi> cfdiRelations = [];
+        try
+        {
+            ConcurrentBag<ManagedJCfdi> managedJCfdis = [];
+            ConcurrentBag<RelacionCfdi> cfdiRelations = [];
 
-        ChangeActualProcess("Preparando los CFDI...");
-        await Parallel.ForEachAsync(CfdiLoaded,
-            new ParallelOptions
-            {
-                MaxDegreeOfParallelism = 100,
-                CancellationToken = _cancellationTokenSource.Token
-            },
-            async (cfdi, token) =>
-            {
-                bool isIssued = cfdi.Emisor.RFC == SelectedUser.RFC;
-                ManagedJCfdi managedCfdi = new()
+            ChangeActualProcess("Preparando los CFDI...");
+            await Parallel.ForEachAsync(CfdiLoaded,
+                new ParallelOptions
                 {
-                    UUID = cfdi.UUID,
-                    ER = isIssued ? "E" : "R",
-                    Fecha = new(cfdi.Comprobante.Fecha.Year, cfdi.Comprobante.Fecha.Month, cfdi.Comprobante.Fecha.Day),
-                    Total = cfdi.Comprobante.Total,
-                    Estatus = cfdi.Estatus.Substring(0, 1),
-                    EsCancelable = GetEsCancelableAcronyms(cfdi.EsCancelable),
-                    EstatusCancelacion = GetEstatusCancelacionAcronyms(cfdi.EstatusCancelacion),
-                    ValidacionEFOS = short.Parse(cfdi.ValidacionEFOS.Substring(0, 3)),
-                };
-                managedJCfdis.Add(managedCfdi);
-            });
-
-        ChangeActualProcess("Guardando los CFDI en la base de datos...");
-        await CfdiService.UpsertCfdisAsync(SelectedUser, [.. managedJCfdis], _cancellationTokenSource.Token, progress);
-
-        ChangeActualProcess("Preparando las relaciones de los CFDI...");
-        await Parallel.ForEachAsync(managedJCfdis,
-            new ParallelOptions
-            {
-                MaxDegreeOfParallelism = 100,
-                CancellationToken = _cancellationTokenSource.Token
-            },
-            async (managedCfdi, token) =>
-            {
-                var cfdiRelated = CfdiLoaded.FirstOrDefault(x => string.Equals(x.UUID, managedCfdi.UUID, StringComparison.OrdinalIgnoreCase));
-
-                if (cfdiRelated is null)
-                    return;
-
-                foreach (var cfdiRelacionados in cfdiRelated.CfdiRelacionados)
+                    MaxDegreeOfParallelism = 100,
+                    CancellationToken = _cancellationTokenSource.Token
+                },
+                async (cfdi, token) =>
                 {
-                    RelacionCfdi relation = new()
+                    bool isIssued = cfdi.Emisor.RFC == SelectedUser.RFC;
+                    ManagedJCfdi managedCfdi = new()
                     {
-                        ManagedJCfdiId = managedCfdi.ManagedJCfdiId,
-                        TipoRelacion = cfdiRelated.CfdiRelacionados.TipoRelacion.Substring(0, 2),
-                        UuidRelacionado = cfdiRelacionados.UUID
+                        UUID = cfdi.UUID,
+                        ER = isIssued ? "E" : "R",
+                        Fecha = new(cfdi.Comprobante.Fecha.Year, cfdi.Comprobante.Fecha.Month, cfdi.Comprobante.Fecha.Day),
+                        Total = cfdi.Comprobante.Total,
+                        Estatus = cfdi.Estatus.Substring(0, 1),
+                        EsCancelable = GetEsCancelableAcronyms(cfdi.EsCancelable),
+                        EstatusCancelacion = GetEstatusCancelacionAcronyms(cfdi.EstatusCancelacion),
+                        ValidacionEFOS = short.Parse(cfdi.ValidacionEFOS.Substring(0, 3)),
                     };
-                    cfdiRelations.Add(relation);
-                }
-            });
+                    managedJCfdis.Add(managedCfdi);
+                });
 
-        ChangeActualProcess("Guardando las relaciones de los CFDI en la base de datos...");
-        await CfdiService.UpsertCfdiRelationsAsync(SelectedUser, [.. cfdiRelations], _cancellationTokenSource.Token, progress);
+            ChangeActualProcess("Guardando los CFDI en la base de datos...");
+            await CfdiService.UpsertCfdisAsync(SelectedUser, [.. managedJCfdis], _cancellationTokenSource.Token, progress);
 
-        DateTime lastUpdate = DateTime.Now;
-        LastUpdate = lastUpdate.ToString();
-        await CfdiService.SetLastCfdiUpdate(SelectedUser, lastUpdate);
+            ChangeActualProcess("Preparando las relaciones de los CFDI...");
+            await Parallel.ForEachAsync(managedJCfdis,
+                new ParallelOptions
+                {
+                    MaxDegreeOfParallelism = 100,
+                    CancellationToken = _cancellationTokenSource.Token
+                },
+                async (managedCfdi, token) =>
+                {
+                    var cfdiRelated = CfdiLoaded.FirstOrDefault(x => string.Equals(x.UUID, managedCfdi.UUID, StringComparison.OrdinalIgnoreCase));
 
-        await LoadIssuedAsync();
+                    if (cfdiRelated is null)
+                        return;
 
-        ChangeActualProcess(String.Empty);
-        ShowSuccess("Datos de CFDI guardados correctamente.");
+                    foreach (var cfdiRelacionados in cfdiRelated.CfdiRelacionados)
+                    {
+                        RelacionCfdi relation = new()
+                        {
+                            ManagedJCfdiId = managedCfdi.ManagedJCfdiId,
+                            TipoRelacion = cfdiRelated.CfdiRelacionados.TipoRelacion.Substring(0, 2),
+                            UuidRelacionado = cfdiRelacionados.UUID
+                        };
+                        cfdiRelations.Add(relation);
+                    }
+                });
+
+            ChangeActualProcess("Guardando las relaciones de los CFDI en la base de datos...");
+            await CfdiService.UpsertCfdiRelationsAsync(SelectedUser, [.. cfdiRelations], _cancellationTokenSource.Token, progress);
+
+            DateTime lastUpdate = DateTime.Now;
+            LastUpdate = lastUpdate.ToString();
+            await CfdiService.SetLastCfdiUpdate(SelectedUser, lastUpdate);
+
+            await LoadIssuedAsync();
+
+            ChangeActualProcess(String.Empty);
+            ShowSuccess("Datos de CFDI guardados correctamente.");
+        }
+        catch (Exception ex)
+        {
+            ShowError("Error al guardar los CFDI: " + ex.Message);
+        }
+        finally
+        {
+            ChangeActualProcess(String.Empty);
+            _cancellationTokenSource.Dispose();
+            progress.ProgressChanged -= ChangeProgress;
+        }
     }
 
     private static string GetEsCancelableAcronyms(string esCancelable) => esCancelable switch

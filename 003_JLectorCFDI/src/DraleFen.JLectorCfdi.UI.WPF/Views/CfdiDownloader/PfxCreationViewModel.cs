@@ -51,7 +51,19 @@ internal partial class PfxCreationViewModel : ViewModelBase
             return;
         }
 
-        using var x509 = X509CertificateLoader.LoadCertificateFromFile(Certificate);
+        X509Certificate2 certificateFile;
+
+        try
+        {
+            certificateFile = X509CertificateLoader.LoadCertificateFromFile(Certificate);
+        }
+        catch (CryptographicException)
+        {
+            ShowWarning("Por favor ingrese la ruta de un certificado válido.");
+            return;
+        }
+
+        using var x509 = certificateFile;
         using var rsa = RSA.Create();
 
         var password = PrivateKeyPassword.AsSpan();
@@ -66,7 +78,17 @@ internal partial class PfxCreationViewModel : ViewModelBase
             return;
         }
 
-        var certificate = RSACertificateExtensions.CopyWithPrivateKey(x509, rsa);
+        X509Certificate2 certificate;
+
+        try
+        {
+            certificate = RSACertificateExtensions.CopyWithPrivateKey(x509, rsa);
+        }
+        catch (ArgumentException)
+        {
+            ShowError("La clave privada no corresponde al certificado.");
+            return;
+        }
 
         try
         {
@@ -128,8 +150,16 @@ internal partial class PfxCreationViewModel : ViewModelBase
             return;
         }
 
-        var index = subject.IndexOf("OID.2.5.4.45=", StringComparison.OrdinalIgnoreCase) + 13;
-        var length = subject.IndexOf(", E=", StringComparison.OrdinalIgnoreCase) - index;
+        var index = subject.IndexOf("OID.2.5.4.45=", StringComparison.OrdinalIgnoreCase);
+        if (index < 0)
+        {
+            ShowError("El certificado no contiene el RFC.");
+            return;
+        }
+
+        index += 13;
+        var end = subject.IndexOf(", ", index, StringComparison.Ordinal);
+        var length = (end < 0 ? subject.Length : end) - index;
         subject = subject.Substring(index, length).Trim();
 
         if (subject.Contains('/'))

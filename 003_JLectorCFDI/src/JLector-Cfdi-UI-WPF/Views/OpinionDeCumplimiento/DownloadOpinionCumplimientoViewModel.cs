@@ -286,9 +286,9 @@ internal partial class DownloadOpinionCumplimientoViewModel : ViewModelBase
                                 continue;
                             }
 
-                            if (outputRoutePath.Exists == false)
+                            if (!Directory.Exists(filename))
                             {
-                                Directory.CreateDirectory(outputRoutePath.FullName);
+                                Directory.CreateDirectory(filename);
                             }
 
                             ActualProcess = $"Descargando la opinión de cumplimiento " +

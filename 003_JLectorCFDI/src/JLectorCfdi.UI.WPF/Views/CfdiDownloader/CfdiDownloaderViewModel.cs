@@ -354,7 +354,9 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
                 await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () => ShowError(ex.Message));
             }
 
-            AutomaticValidateRequest();
+            // Solo si no se detuvo la comprobación automática mientras se validaba.
+            if (_dispatcherTimer is not null)
+                AutomaticValidateRequest();
         }
         else
         {
@@ -373,7 +375,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
     {
         try
         {
-            var deleted = await DownloadRequestsService.DeleteRequestAsync(SelectedDownloadRequestModel!.RequestId).ConfigureAwait(false);
+            var deleted = await DownloadRequestsService.DeleteRequestAsync(SelectedDownloadRequestModel!.RequestId);
             if (deleted)
                 _ = DownloadRequestsModels.Remove(SelectedDownloadRequestModel);
         }
@@ -568,8 +570,6 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
             };
             Process.Start(startInfo);
 
-            await System.Windows.Application.Current.Dispatcher.InvokeAsync(async () =>
-                ShowSuccess("Paquete(s) descargado(s) con éxito."));
             return;
         }
         else if (folder.Contains("CFDI"))
@@ -595,6 +595,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
         if (FechaInicial > FechaFinal)
         {
             ShowWarning("La fecha inicial no debe ser más reciente que la fecha final.");
+            CanRequest = true;
             IsDownloading = false;
             return;
         }
@@ -602,6 +603,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
         if (!SeBuscanEnviados && !SeBuscanRecibidos)
         {
             ShowWarning("Por favor indique si desea descargar los XML emitidos o recibidos.");
+            CanRequest = true;
             IsDownloading = false;
             return;
         }
@@ -765,6 +767,7 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
             return;
         _dispatcherTimer.Stop();
         _dispatcherTimer.Tick -= ChangeTimeRemaining;
+        _dispatcherTimer = null;
         SecondsToRetry = TimeSpan.Zero.ToString();
         CanAutoQuery = true;
     }
@@ -813,14 +816,14 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
     }
     private async Task<bool> ValidateAllRequestsAsync()
     {
-        var validated = false;
+        var validated = DownloadRequestsModels.Count > 0;
         try
         {
             foreach (var downloadRequestModel in DownloadRequestsModels)
             {
                 var requestValidation = await _webServiceSat.ValidateRequestAsync(downloadRequestModel.RequestId).ConfigureAwait(false);
 
-                validated = await DownloadRequestsService.SaveDownloadRequestAsync(
+                validated &= await DownloadRequestsService.SaveDownloadRequestAsync(
                     new DownloadRequest
                     {
                         RequestId = requestValidation.RequestId,

@@ -364,10 +364,11 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
                 model.PackageMessage = "Solicitada";
             }
         }
-        catch
+        catch (Exception ex)
         {
             model.Message = "Error al solicitar";
             model.PackageMessage = "Error al solicitar";
+            ShowError($"Error al solicitar la descarga ({enviadosORecibidos}).\n\rRFC: {model.Rfc}, Nombre: {model.Name}\n\r{ex.Message}");
         }
     }
 
@@ -473,6 +474,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
                         $"RFC: {model.Rfc}, Nombre: {model.Name}, " +
                         $"Fecha: {date:s}");
                 });
+                return false;
             }
         }
 
@@ -618,6 +620,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
 
         // Esperando mientras se descargan los paquetes de las solicitudes.
         var skipped = false;
+        var failed = false;
         foreach (var model in ScheduledDownloads)
         {
             if (model.RequestStatus != "Terminada")
@@ -626,7 +629,11 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
                 continue;
             }
 
-            await DownloadScheduleAsync(model);
+            if (!await DownloadScheduleAsync(model))
+            {
+                failed = true;
+                continue;
+            }
             await SetRemainingDownloadsAsync(model);
             await UpdateDownloadRequestAsync(model);
         }
@@ -645,7 +652,8 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
         }
         else
         {
-            ShowSuccess("Paquete(s) descargado(s) con éxito.");
+            if (!failed)
+                ShowSuccess("Paquete(s) descargado(s) con éxito.");
             CanExecute = true;
         }
     }
@@ -701,7 +709,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
         }
     }
 
-    private async Task DownloadScheduleAsync(DownloadScheduleModel model)
+    private async Task<bool> DownloadScheduleAsync(DownloadScheduleModel model)
     {
         try
         {
@@ -727,7 +735,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
 
             if (packagesFromId.Count == 0)
             {
-                return;
+                return true;
             }
 
             RecreateDirectories(packagesDownloadPath, xmlFolderPath, xmlTempFolderPath);
@@ -754,6 +762,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
             Directory.Delete(xmlTempFolderPath, true);
 
             model.IsDownloaded = "Sí";
+            return true;
         }
         catch (Exception ex)
         {
@@ -762,6 +771,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
                 ShowError($"Error al descargar los paquetes, por favor " +
                     $"revise su conexión a Internet. RFC: {model.Rfc}. Id Solicitud: {model.RequestId}.\n\r\n\r{ex.Message}");
             });
+            return false;
         }
     }
 
@@ -860,7 +870,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
         foreach (string package in packages)
         {
             System.IO.Compression.ZipFile.ExtractToDirectory(
-                package, destinationFolder);
+                package, destinationFolder, true);
         }
     }
 
@@ -886,6 +896,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
                     "con un fecha distinta (puede ser un segundo).");
             }
 
+            var part = 0;
             foreach (string downloadedPackage in downloadedPackages)
             {
                 // Se sobreescribe el paquete si ya existe.
@@ -895,8 +906,9 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
                         = Convert.FromBase64String(downloadedPackage);
 
 #pragma warning disable CS8601 // Possible null reference assignment.
+                    // Cada cuerpo del paquete se guarda en su propio archivo.
                     string filename = Path.Combine(packagesDownloadPath,
-                        packageId.ToUpper() + ".zip");
+                        packageId.ToUpper() + (++part > 1 ? $"_{part}" : "") + ".zip");
 #pragma warning restore CS8601 // Possible null reference assignment.
                     await File.WriteAllBytesAsync(filename,
                         packageDecodedAsBytes);
@@ -1005,6 +1017,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
                 ShowError("Por favor seleccione una opción.");
             });
             
+            CanExecute = true;
             return;
         }
 
@@ -1048,7 +1061,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
                 continue;
             }
             if (model.IsDownloaded != "Sí" &&
-                !Directory.GetFiles(model.XmlDownloadFolder, "*.xml").Any())
+                (!Directory.Exists(model.XmlDownloadFolder) || !Directory.GetFiles(model.XmlDownloadFolder, "*.xml").Any()))
             {
                 // XML aún no descargados del Web Service.
                 continue;

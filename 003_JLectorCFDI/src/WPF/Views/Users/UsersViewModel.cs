@@ -83,6 +83,11 @@ internal partial class UsersViewModel : ViewModelBase
                 .ColumnHeader("Contraseña")
                 .GetExtractedRows();
         }
+        catch (Exception ex) when (ex is IOException or InvalidDataException)
+        {
+            ShowError("No se pudo leer el libro de Excel: " + ex.Message);
+            return;
+        }
         catch
         {
         }
@@ -103,44 +108,54 @@ internal partial class UsersViewModel : ViewModelBase
 
         var rowCount = 1;        
 
-        foreach (var extractedUser in extractedUsers)
+        try
         {
-            rowCount++;
-
-            var (rfc, name, password) = (extractedUser.Columns.GetValueOrDefault("RFC"),
-                                        extractedUser.Columns.GetValueOrDefault("Nombre"),
-                                        extractedUser.Columns.GetValueOrDefault("Contraseña"));
-
-            if (string.IsNullOrWhiteSpace(rfc) || string.IsNullOrWhiteSpace(password))
+            foreach (var extractedUser in extractedUsers)
             {
-                ShowWarning($"Debe ingresar al menos la contraseña por cada RFC. Fila: {rowCount}");
-                return;
-            }
+                rowCount++;
 
-            if (rfc.Length < 12)
-            {
-                ShowWarning($"El RFC es menor a 12 caracteres {rfc}. Fila: {rowCount}");
-                return;
-            }
+                var (rfc, name, password) = (extractedUser.Columns.GetValueOrDefault("RFC"),
+                                            extractedUser.Columns.GetValueOrDefault("Nombre"),
+                                            extractedUser.Columns.GetValueOrDefault("Contraseña"));
 
-            if (rfc.Length > 13)
-            {
-                ShowWarning($"El RFC es mayor a 13 caracteres {rfc}. Fila: {rowCount}");
-                return;
-            }
+                if (string.IsNullOrWhiteSpace(rfc) || string.IsNullOrWhiteSpace(password))
+                {
+                    ShowWarning($"Debe ingresar al menos la contraseña por cada RFC. Fila: {rowCount}");
+                    return;
+                }
 
-            try
-            {
-                await UsersService.RegisterOrUpdateUserAsync(rfc,name, password);
-            }
-            catch (Exception ex)
-            {
-                ShowWarning(ex.Message);
-                return;
+                if (rfc.Length < 12)
+                {
+                    ShowWarning($"El RFC es menor a 12 caracteres {rfc}. Fila: {rowCount}");
+                    return;
+                }
+
+                if (rfc.Length > 13)
+                {
+                    ShowWarning($"El RFC es mayor a 13 caracteres {rfc}. Fila: {rowCount}");
+                    return;
+                }
+
+                try
+                {
+                    var (saved, message) = await UsersService.RegisterOrUpdateUserAsync(rfc,name, password);
+                    if (!saved)
+                    {
+                        ShowWarning(message);
+                        return;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    ShowWarning(ex.Message);
+                    return;
+                }
             }
         }
-
-        await RetrieveRegisteredUsersAsync();
+        finally
+        {
+            await RetrieveRegisteredUsersAsync();
+        }
 
         ShowSuccess($"Usuarios guardados o actualizados: {rowCount - 1}");
     }
@@ -158,6 +173,8 @@ internal partial class UsersViewModel : ViewModelBase
 
         if (successful)
             ShowSuccess(msg);
+        else
+            ShowWarning(msg);
 
         await RetrieveRegisteredUsersAsync();
     }
@@ -198,9 +215,12 @@ internal partial class UsersViewModel : ViewModelBase
                 return;
             }
 
-            var (_, result) = await UsersService.RegisterOrUpdateUserAsync(Rfc.Trim(), Name.Trim(), passwordConfirm);
+            var (saved, result) = await UsersService.RegisterOrUpdateUserAsync(Rfc.Trim(), Name.Trim(), passwordConfirm);
             
-            ShowSuccess(result);
+            if (saved)
+                ShowSuccess(result);
+            else
+                ShowError(result);
 
             await RetrieveRegisteredUsersAsync();
         }

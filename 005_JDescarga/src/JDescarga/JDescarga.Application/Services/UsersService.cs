@@ -79,15 +79,15 @@ public static class UsersService
     {
         using var context = new JLectorCfdiContext();
         await EnsureDatabaseExists(context); // Ensure the JDownload user management database exists
-        
-        using CfdiDatabaseContext userContext = new(new JDownloadUser { RFC = rfc });
-        await EnsureDatabaseExists(userContext); // Ensure the user's specific CFDI database exists before deleting
 
         var user = await context.JDownloadUsers.FirstOrDefaultAsync(user => user.RFC == rfc);
         if (user is null)
         {
             return (false, "El usuario no existe.");
         }
+
+        using CfdiDatabaseContext userContext = new(new JDownloadUser { RFC = rfc });
+        await EnsureDatabaseExists(userContext); // Ensure the user's specific CFDI database exists before deleting
 
         context.JDownloadUsers.Remove(user);
         await context.SaveChangesAsync();

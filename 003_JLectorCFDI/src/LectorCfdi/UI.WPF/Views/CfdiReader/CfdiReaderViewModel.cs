@@ -160,16 +160,21 @@ partial class CfdiReaderViewModel : ViewModelBase
 		catch (PathTooLongException)
 		{
 			ShowWarning("La ruta del reporte es demasiado larga. Por favor elija otro directorio, o un nombre más corto.");
-			FixPathTooLong(ReportRoute);
+			ReportRoute = FixPathTooLong(ReportRoute);
 		}
 	}
 
 	[RelayCommand]
 	private void SelectReportRoute()
 	{
-		ReportRoute = PathPicker.ShowSaveFileDialog(
+		string reportRoute = PathPicker.ShowSaveFileDialog(
 			"Seleccione la ruta para guardar el reporte de Excel",
 			"Libro de Excel (*.xlsx)|*.xlsx");
+
+		if (string.IsNullOrEmpty(reportRoute))
+			return;
+
+		ReportRoute = reportRoute;
 
 		try
 		{
@@ -357,7 +362,7 @@ partial class CfdiReaderViewModel : ViewModelBase
 		{
 			rutaReporte = Path.Combine(
 				Directory.GetParent(
-					Directory.GetParent(ReportRoute)
+					Directory.GetParent(rutaReporte)
 					.FullName)
 				.FullName,
 				filename);
@@ -366,10 +371,10 @@ partial class CfdiReaderViewModel : ViewModelBase
 		}
 		catch (PathTooLongException)
 		{
-			ReportRoute = Path.Combine(FixPathTooLong(Directory.GetParent(ReportRoute).FullName), filename);
+			rutaReporte = Path.Combine(FixPathTooLong(Directory.GetParent(rutaReporte).FullName), filename);
 		}
 
-		return string.Empty;
+		return rutaReporte;
 	}
 
 	private async Task<bool> ConfigurationValidation()
@@ -417,6 +422,10 @@ partial class CfdiReaderViewModel : ViewModelBase
 
 	private static async Task<string> GetReportPathAsync(DirectoryInfo directoryInfo)
 	{
+		// La raíz de una unidad no tiene carpeta superior: el reporte se guarda en ella.
+		if (directoryInfo.Parent is null)
+			return Path.Combine(directoryInfo.FullName, "Reporte.xlsx");
+
 		ConfigurationOption autoManageCfdi =
 			await ConfigurationService.RetrieveConfigurationAsync("AutoManageCfdi");
 

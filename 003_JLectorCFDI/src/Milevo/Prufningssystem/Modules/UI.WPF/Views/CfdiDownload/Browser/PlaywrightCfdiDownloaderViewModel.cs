@@ -582,6 +582,7 @@ internal partial class PlaywrightCfdiDownloaderViewModel : ViewModelBase
         else if (_playwrightService.IsLogged)
         {
             await UnloadedAsync();
+            await _playwrightService.InitializeAsync(HeadlessBrowser);
         }
     }
 
