@@ -21,7 +21,7 @@ public abstract partial class ViewModelBase : ObservableObject, INavigationServi
 	});
 
 	public event EventHandler<ViewModelNavigationEventArgs> NavigationChanged = (sender, e) => { };
-	[ObservableProperty] public string _windowTitle = string.Empty;
+	[ObservableProperty] private string _windowTitle = string.Empty;
 	[ObservableProperty] private ViewModelBase? _currentViewModel;
 
 	protected ViewModelBase()

@@ -33,7 +33,7 @@ public partial class PlaywrightService
 	private const string ResultRows = "#ctl00_MainContent_tblResult tr:has([name=BtnDescarga])";
 	private const string DownloadButton = "[name=BtnDescarga]";
 	private const string RecordsLimit = "#ctl00_MainContent_PnlLimiteRegistros";
-	private const int RecordsLimitCount = 500;
+	internal const int RecordsLimitCount = 500;
 
 	private IPlaywright? _playwright;
 	private IBrowser? _browser;

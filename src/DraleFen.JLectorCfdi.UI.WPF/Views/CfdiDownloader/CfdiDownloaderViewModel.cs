@@ -285,9 +285,9 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
             using var stream = File.OpenRead(xml);
             var xmlDocument = await System.Xml.Linq.XDocument.LoadAsync(stream, System.Xml.Linq.LoadOptions.None, default);
             var element = xmlDocument.Descendants().FirstOrDefault(n => n.Name.LocalName == "TimbreFiscalDigital") ?? throw new InvalidOperationException($"No pudo leerse el UUID del CFDI descargado por el Web Service. \"{xml}\"");
-            var uuidAtribute = element.Attribute("UUID") ?? throw new InvalidOperationException($"No pudo leerse el UUID del CFDI descargado por el Web Service. \"{xml}\"");
-            var uuid = uuidAtribute.Value.ToUpper() + ".xml";
-            var destFile = Path.Combine(xmlFolderPath, uuid);
+            var uuidAttribute = element.Attribute("UUID") ?? throw new InvalidOperationException($"No pudo leerse el UUID del CFDI descargado por el Web Service. \"{xml}\"");
+            var fileName = uuidAttribute.Value.ToUpper() + ".xml";
+            var destFile = Path.Combine(xmlFolderPath, fileName);
             File.Copy(xml, destFile, true);
         }
     }
@@ -633,13 +633,13 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
             var requestDownload =
                 await _webServiceSat.DownloadRequestAsync().ConfigureAwait(false);
 
-            _ = requestDownload.RequestId =
+            requestDownload.RequestId =
                 requestDownload.RequestId.ToUpper();
-            _ = requestDownload.SentOrReceived =
+            requestDownload.SentOrReceived =
                 _webServiceSat.DownloadParameters.SentOrReceived;
-            _ = requestDownload.DownloadRequestType =
+            requestDownload.DownloadRequestType =
                 _webServiceSat.DownloadParameters.RequestType.ToString().ToUpper();
-            _ = requestDownload.RequestDate =
+            requestDownload.RequestDate =
                 DateTime.Now.ToString("s");
 
             var saved = await DownloadRequestsService.SaveDownloadRequestAsync(requestDownload).ConfigureAwait(false);
@@ -713,11 +713,10 @@ internal partial class CfdiDownloaderViewModel : ViewModelBase
             downloadRequestsFromDb =
             await DownloadRequestsService.GetDownloadRequestsAsync(_webServiceSat.DownloadParameters.ApplicantRfc).ConfigureAwait(false);
 
-            var requestsFromDb = downloadRequestsFromDb;
             await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 DownloadRequestsModels.Clear();
-                foreach (var downloadRequest in requestsFromDb)
+                foreach (var downloadRequest in downloadRequestsFromDb)
                 {
                     var downloadRequestModel = new DownloadRequestModel
                     {

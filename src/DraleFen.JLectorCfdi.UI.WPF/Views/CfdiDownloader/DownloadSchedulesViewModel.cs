@@ -51,7 +51,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
         _totalColumn = 57;
         _checkColumn = 62;
         _paymentWayColumn = 63;
-        _globalInformationYear = 78;
+        _globalInformationYearColumn = 78;
         _webServiceSatCodes = new WebServiceSatCodes();
         _authenticationUrl =
             "https://cfdidescargamasivasolicitud.clouda.sat.gob.mx/Autenticacion/Autenticacion.svc";
@@ -106,7 +106,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
     private readonly int _totalColumn;
     private readonly int _checkColumn;
     private readonly int _paymentWayColumn;
-    private readonly int _globalInformationYear;
+    private readonly int _globalInformationYearColumn;
     private readonly WebServiceSatCodes _webServiceSatCodes;
 
     // WebService SAT Urls
@@ -529,7 +529,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
                 new ParallelOptions { MaxDegreeOfParallelism = 50 },
                 async (downloadModel, token) =>
                 {
-                    await DownloadModelAsync(downloadModel, token);
+                    await ValidateDownloadRequestAsync(downloadModel, token);
                 });
 
             validated = true;
@@ -546,7 +546,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
         return validated;
     }
 
-    private async Task<bool> DownloadModelAsync(
+    private async Task<bool> ValidateDownloadRequestAsync(
         DownloadScheduleModel model,
         CancellationToken token)
     {
@@ -1076,7 +1076,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
                 // Se ejecutan los reportes.
                 await Task.Run(() =>
                 {
-                    ExportExcelReportAsync(cfdis, model);
+                    ExportExcelReport(cfdis, model);
                 });
 
                 // La descarga fue enviada a excel.
@@ -1099,7 +1099,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
         ShowSuccess("Reporte(s) enviado(s) a excel con éxito.");
         CanExecute = true;
     }
-    private void ExportExcelReportAsync(
+    private void ExportExcelReport(
         List<Cfdi> cfdis, DownloadScheduleModel model)
     {
         var cfdiReport = new CfdiExcelReport { NegativeEgress = false };
@@ -1207,7 +1207,7 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
             }
 
             if (IsGeneralPublic(model, workSheet, row) &&
-                !string.IsNullOrWhiteSpace((string)workSheet.Cells[row, _globalInformationYear].Value))
+                !string.IsNullOrWhiteSpace((string)workSheet.Cells[row, _globalInformationYearColumn].Value))
             {
                 workSheet.Cells[row, _paymentDateColumn].Formula =
                     @$"=DATEVALUE(""1/"" & BY{row} & ""/"" & BZ{row})";
@@ -1339,9 +1339,9 @@ internal partial class DownloadSchedulesViewModel : ViewModelBase
     }
     private static DateTime GetLastDayOfLastMonth()
     {
-        DateTime temp = DateTime.Now;
+        var date = DateTime.Now;
         return new DateTime(
-            temp.Year, temp.Month, 1, 23, 59, 59).AddDays(-1);
+            date.Year, date.Month, 1, 23, 59, 59).AddDays(-1);
     }
 
     [RelayCommand]

@@ -447,7 +447,7 @@ $"{directoryInfo.Parent!.FullName}\\{directoryInfo.Name}  -  {directoryInfo.Pare
 
 	public async Task RetrieveSettingsAsync()
 	{
-		Task<ConfigurationOption> searchXmlInSubFolders =
+		Task<ConfigurationOption> searchXmlInSubFoldersTask =
 			ConfigurationService.RetrieveConfigurationAsync("SearchXmlInSubFolders");
 
 		Task<ConfigurationOption> convertConceptsToUpperCaseTask =
@@ -472,7 +472,7 @@ $"{directoryInfo.Parent!.FullName}\\{directoryInfo.Name}  -  {directoryInfo.Pare
 			ConfigurationService.RetrieveConfigurationAsync("FontSize");
 
 		await Task.WhenAll(
-			searchXmlInSubFolders,
+			searchXmlInSubFoldersTask,
 			convertConceptsToUpperCaseTask,
 			removeEmptyColumnsTask,
 			checkStatusTask,
@@ -481,7 +481,7 @@ $"{directoryInfo.Parent!.FullName}\\{directoryInfo.Name}  -  {directoryInfo.Pare
 			fontTask,
 			sizeTask);
 
-		SearchXmlInSubFolders = searchXmlInSubFolders.Result.Value == "True";
+		SearchXmlInSubFolders = searchXmlInSubFoldersTask.Result.Value == "True";
 		ConvertConceptsToUpperCase = convertConceptsToUpperCaseTask.Result.Value == "True";
 		RemoveEmptyColumns = removeEmptyColumnsTask.Result.Value == "True";
 		CheckStatus = checkStatusTask.Result.Value == "True";

@@ -909,11 +909,11 @@ internal partial class ControlPanelViewModel : ViewModelBase
         }
 
         // Lista de todos los CFDI para generar el reporte
-        List<Cfdi> repo = [.. ingresos, .. globales, .. facturasRelacionadas];
+        List<Cfdi> reportCfdis = [.. ingresos, .. globales, .. facturasRelacionadas];
 
         try
         {
-            if (repo is null || repo.Count == 0)
+            if (reportCfdis is null || reportCfdis.Count == 0)
             {
                 ShowInfo("No hay CFDI del periodo para reportar.");
                 return;
@@ -939,7 +939,7 @@ internal partial class ControlPanelViewModel : ViewModelBase
             var progressReporter = new Progress<string>(p => ChangeActualProcess(p));
             CfdiReportService service = new();
             await service.ExportReportAsync(
-                cfdis: repo,
+                cfdis: reportCfdis,
                 settings: reportSettings,
                 progress: progressReporter
             );
@@ -1033,13 +1033,13 @@ internal partial class ControlPanelViewModel : ViewModelBase
                     if (cfdiRelated is null)
                         return;
 
-                    foreach (var cfdiRelacionados in cfdiRelated.CfdiRelacionados)
+                    foreach (var cfdiRelacionado in cfdiRelated.CfdiRelacionados)
                     {
                         RelacionCfdi relation = new()
                         {
                             ManagedJCfdiId = managedCfdi.ManagedJCfdiId,
                             TipoRelacion = cfdiRelated.CfdiRelacionados.TipoRelacion.Substring(0, 2),
-                            UuidRelacionado = cfdiRelacionados.UUID
+                            UuidRelacionado = cfdiRelacionado.UUID
                         };
                         cfdiRelations.Add(relation);
                     }

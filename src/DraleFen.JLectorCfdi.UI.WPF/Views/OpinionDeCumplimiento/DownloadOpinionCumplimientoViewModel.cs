@@ -313,10 +313,10 @@ internal partial class DownloadOpinionCumplimientoViewModel : ViewModelBase
                             }
 
                             var word = "POSITIVO";
-                            var downloaded = SearchInPdf(pdfBytes, word);
+                            var isPositive = SearchInPdf(pdfBytes, word);
                             var result = string.Empty;
 
-                            if (downloaded)
+                            if (isPositive)
                             {
                                 result = "POSITIVA";
                             }

@@ -197,11 +197,11 @@ internal partial class UsersViewModel : ViewModelBase
             }
 
             var values = (object[])parameter;
-            var pwdFst = (PasswordBox)values[0];
-            var pwdSnd = (PasswordBox)values[1];
+            var passwordBox = (PasswordBox)values[0];
+            var passwordConfirmationBox = (PasswordBox)values[1];
 
-            var password = pwdFst.SecurePassword.Unsecure().Trim();
-            var passwordConfirm = pwdSnd.SecurePassword.Unsecure().Trim();
+            var password = passwordBox.SecurePassword.Unsecure().Trim();
+            var passwordConfirm = passwordConfirmationBox.SecurePassword.Unsecure().Trim();
 
             if (string.IsNullOrEmpty(password) || string.IsNullOrEmpty(passwordConfirm) || string.IsNullOrWhiteSpace(password) || string.IsNullOrWhiteSpace(passwordConfirm))
             {

@@ -437,7 +437,7 @@ internal partial class PlaywrightCfdiDownloaderViewModel : ViewModelBase
         await _playwrightService.SetDownloadPeriodAsync(start, end);
         int totalRecords = await _playwrightService.CountRecordsOnCurrentPageAsync();
 
-        if (totalRecords >= 500)
+        if (totalRecords >= PlaywrightService.RecordsLimitCount)
         {
             StatusMessage = $"Se encontraron {totalRecords} {downloadType}. Descargando por días...";
             string lastFolder = string.Empty;
@@ -463,10 +463,10 @@ internal partial class PlaywrightCfdiDownloaderViewModel : ViewModelBase
 
                 StatusMessage = $"Descargando {downloadType} del {dayFormatted}...";
                 var stat = await ExecuteDownloadOnCurrentPageAsync();
-                stats.Add(stat.Item1, stat.Item2, stat.Item3, stat.Item4, stat.Item5);
-                lastFolder = stat.Item5;
+                stats.Add(stat.TotalCfdi, stat.TotalCancelled, stat.TotalDownloaded, stat.TotalFailed, stat.Path);
+                lastFolder = stat.Path;
 
-                StatusMessage = $"Descargadas {stat.Item3} de {stat.Item1} {downloadType} del {dayFormatted}";
+                StatusMessage = $"Descargadas {stat.TotalDownloaded} de {stat.TotalCfdi} {downloadType} del {dayFormatted}";
                 
                 // Small delay between days
                 await Task.Delay(500);
@@ -484,10 +484,10 @@ internal partial class PlaywrightCfdiDownloaderViewModel : ViewModelBase
         {
             StatusMessage = $"Descargando {totalRecords} {downloadType}...";
             var stat = await ExecuteDownloadOnCurrentPageAsync();
-            stats.Add(stat.Item1, stat.Item2, stat.Item3, stat.Item4, stat.Item5);
+            stats.Add(stat.TotalCfdi, stat.TotalCancelled, stat.TotalDownloaded, stat.TotalFailed, stat.Path);
 
             // Contamos los archivos en la carpeta
-            stats.NumberOfXmlInFolder = Directory.GetFiles(stat.Item5, "*.xml").Length;
+            stats.NumberOfXmlInFolder = Directory.GetFiles(stat.Path, "*.xml").Length;
         }
 
         return stats;
@@ -504,10 +504,8 @@ internal partial class PlaywrightCfdiDownloaderViewModel : ViewModelBase
             Progress = p;
         });
 
-        var result = await _playwrightService.DownloadCfdiFromCurrentPageAsync(JUserSelected,
+        return await _playwrightService.DownloadCfdiFromCurrentPageAsync(JUserSelected,
             DownloadCanceledXml, DownloadXmlAlreadyDownloaded, progress);
-
-        return result;
     }
 
     private async Task ShowResultsAsync(DownloadStats stats)
@@ -563,8 +561,7 @@ internal partial class PlaywrightCfdiDownloaderViewModel : ViewModelBase
         try
         {
             await InitializePlaywrightServiceIfNeeded();
-            var captchaImage = await _playwrightService.DownloadCaptcha();
-            CaptchaImage = captchaImage;
+            CaptchaImage = await _playwrightService.DownloadCaptcha();
             CanLogin = true;
         }
         catch (Exception)
@@ -706,22 +703,22 @@ internal partial class PlaywrightCfdiDownloaderViewModel : ViewModelBase
 
     private async Task RetrieveSettingsAsync()
     {
-        var setting1 = await ConfigurationService.RetrieveConfigurationAsync("DownloadXmlAlreadyDownloaded");
-        if (bool.TryParse(setting1.Value, out var value1))
+        var alreadyDownloadedSetting = await ConfigurationService.RetrieveConfigurationAsync("DownloadXmlAlreadyDownloaded");
+        if (bool.TryParse(alreadyDownloadedSetting.Value, out var downloadXmlAlreadyDownloaded))
         {
-            DownloadXmlAlreadyDownloaded = value1;
+            DownloadXmlAlreadyDownloaded = downloadXmlAlreadyDownloaded;
         }
 
-        var setting2 = await ConfigurationService.RetrieveConfigurationAsync("DownloadCanceledXml");
-        if (bool.TryParse(setting2.Value, out var value2))
+        var canceledXmlSetting = await ConfigurationService.RetrieveConfigurationAsync("DownloadCanceledXml");
+        if (bool.TryParse(canceledXmlSetting.Value, out var downloadCanceledXml))
         {
-            DownloadCanceledXml = value2;
+            DownloadCanceledXml = downloadCanceledXml;
         }
 
-        var setting3 = await ConfigurationService.RetrieveConfigurationAsync("HeadlessBrowser");
-        if (bool.TryParse(setting3.Value, out var value3))
+        var headlessBrowserSetting = await ConfigurationService.RetrieveConfigurationAsync("HeadlessBrowser");
+        if (bool.TryParse(headlessBrowserSetting.Value, out var headlessBrowser))
         {
-            HeadlessBrowser = value3;
+            HeadlessBrowser = headlessBrowser;
         }
     }
 }

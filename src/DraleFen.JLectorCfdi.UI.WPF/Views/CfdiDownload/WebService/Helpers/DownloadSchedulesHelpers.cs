@@ -7,58 +7,58 @@ namespace DraleFen.JLectorCfdi.UI.WPF.Views.CfdiDownload.WebService.Helpers
     {
         public static IEnumerable<ScheduledDownloadModel> ConvertToScheduledDownloadModel(this IEnumerable<ScheduledDownload> schedules)
         {
-            List<ScheduledDownloadModel> downloadRequests = [];
-            foreach (ScheduledDownload request in schedules)
+            List<ScheduledDownloadModel> scheduledDownloads = [];
+            foreach (ScheduledDownload schedule in schedules)
             {
-                downloadRequests.Add(new ScheduledDownloadModel
+                scheduledDownloads.Add(new ScheduledDownloadModel
                 {
-                    Rfc = request.Rfc,
-                    Name = request.Name,
-                    PfxRoute = request.PfxRoute,
-                    CertRoute = request.CertRoute,
-                    PrivateKeyRoute = request.PrivateKeyRoute,
-                    OpinionCumplimientoRoute = request.OpinionCumplimientoRoute,
-                    OpinionCumplimientoWasDownload = request.OpinionCumplimientoWasDownload ?? string.Empty,
-                    PrivateKeyPassword = request.PrivateKeyPassword,
-                    IssuedExcelWorkbookRoute = request.IssuedExcelWorkbookRoute,
-                    IssuedSheet = request.IssuedSheet,
-                    ReceivedExcelWorkbookRoute = request.ReceivedExcelWorkbookRoute,
-                    ReceivedSheet = request.ReceivedSheet,
-                    RowNumber = request.RowNumber,
-                    IsValid = request.IsValid,
-                    Message = request.Message
+                    Rfc = schedule.Rfc,
+                    Name = schedule.Name,
+                    PfxRoute = schedule.PfxRoute,
+                    CertRoute = schedule.CertRoute,
+                    PrivateKeyRoute = schedule.PrivateKeyRoute,
+                    OpinionCumplimientoRoute = schedule.OpinionCumplimientoRoute,
+                    OpinionCumplimientoWasDownload = schedule.OpinionCumplimientoWasDownload ?? string.Empty,
+                    PrivateKeyPassword = schedule.PrivateKeyPassword,
+                    IssuedExcelWorkbookRoute = schedule.IssuedExcelWorkbookRoute,
+                    IssuedSheet = schedule.IssuedSheet,
+                    ReceivedExcelWorkbookRoute = schedule.ReceivedExcelWorkbookRoute,
+                    ReceivedSheet = schedule.ReceivedSheet,
+                    RowNumber = schedule.RowNumber,
+                    IsValid = schedule.IsValid,
+                    Message = schedule.Message
                 });
             }
 
-            return downloadRequests;
+            return scheduledDownloads;
         }
 
         public static IEnumerable<ScheduledDownload> ConvertToScheduledDownload(this IEnumerable<ScheduledDownloadModel> schedules)
         {
-            List<ScheduledDownload> downloadRequests = [];
-            foreach (ScheduledDownloadModel request in schedules)
+            List<ScheduledDownload> scheduledDownloads = [];
+            foreach (ScheduledDownloadModel schedule in schedules)
             {
-                downloadRequests.Add(new ScheduledDownload
+                scheduledDownloads.Add(new ScheduledDownload
                 {
-                    Rfc = request.Rfc,
-                    Name = request.Name,
-                    PfxRoute = request.PfxRoute,
-                    CertRoute = request.CertRoute,
-                    PrivateKeyRoute = request.PrivateKeyRoute,
-                    OpinionCumplimientoRoute = request.OpinionCumplimientoRoute,
-                    OpinionCumplimientoWasDownload = request.OpinionCumplimientoWasDownload,
-                    PrivateKeyPassword = request.PrivateKeyPassword,
-                    IssuedExcelWorkbookRoute = request.IssuedExcelWorkbookRoute,
-                    IssuedSheet = request.IssuedSheet,
-                    ReceivedExcelWorkbookRoute = request.ReceivedExcelWorkbookRoute,
-                    ReceivedSheet = request.ReceivedSheet,
-                    RowNumber = request.RowNumber,
-                    IsValid = request.IsValid,
-                    Message = request.Message
+                    Rfc = schedule.Rfc,
+                    Name = schedule.Name,
+                    PfxRoute = schedule.PfxRoute,
+                    CertRoute = schedule.CertRoute,
+                    PrivateKeyRoute = schedule.PrivateKeyRoute,
+                    OpinionCumplimientoRoute = schedule.OpinionCumplimientoRoute,
+                    OpinionCumplimientoWasDownload = schedule.OpinionCumplimientoWasDownload,
+                    PrivateKeyPassword = schedule.PrivateKeyPassword,
+                    IssuedExcelWorkbookRoute = schedule.IssuedExcelWorkbookRoute,
+                    IssuedSheet = schedule.IssuedSheet,
+                    ReceivedExcelWorkbookRoute = schedule.ReceivedExcelWorkbookRoute,
+                    ReceivedSheet = schedule.ReceivedSheet,
+                    RowNumber = schedule.RowNumber,
+                    IsValid = schedule.IsValid,
+                    Message = schedule.Message
                 });
             }
 
-            return downloadRequests;
+            return scheduledDownloads;
         }
     }
 }
