@@ -200,25 +200,25 @@ public class ConsultorEstatus
 
     private static string BuildRequestXML(Cfdi cfdi)
     {
-        string Emisor = string.Empty;
-        string Receptor = string.Empty;
+        string emisor = string.Empty;
+        string receptor = string.Empty;
 
         if (cfdi.Emisor.RFC.Contains('&'))
         {
-            Emisor = cfdi.Emisor.RFC.Replace("&", "&amp;");
+            emisor = cfdi.Emisor.RFC.Replace("&", "&amp;");
         }
         else
         {
-            Emisor = cfdi.Emisor.RFC;
+            emisor = cfdi.Emisor.RFC;
         }
 
         if (cfdi.Receptor.RFC.Contains('&'))
         {
-            Receptor = cfdi.Receptor.RFC.Replace("&", "&amp;");
+            receptor = cfdi.Receptor.RFC.Replace("&", "&amp;");
         }
         else
         {
-            Receptor = cfdi.Receptor.RFC;
+            receptor = cfdi.Receptor.RFC;
         }
 
         return
@@ -230,7 +230,7 @@ public class ConsultorEstatus
                     <tem:Consulta>
                         <!--Optional:-->
                         <tem:expresionImpresa>
-                            <![CDATA[?re={Emisor}&rr={Receptor}&tt={cfdi.Comprobante.Total}&id={cfdi.UUID}&fe={cfdi.Comprobante.Sello.Substring(cfdi.Comprobante.Sello.Length - 8, 8)}]]>
+                            <![CDATA[?re={emisor}&rr={receptor}&tt={cfdi.Comprobante.Total}&id={cfdi.UUID}&fe={cfdi.Comprobante.Sello.Substring(cfdi.Comprobante.Sello.Length - 8, 8)}]]>
                         </tem:expresionImpresa>
                     </tem:Consulta>
                 </soapenv:Body>

@@ -422,8 +422,8 @@ internal class ContentComponent : IComponent
                             rd.RelativeItem(1).AlignRight().Text($"{sum:#,##0.00####}  ");
                         });
                     }
-                    bool sameForTraslados = totalImpuestosTrasladados != _cfdi.Impuestos.Traslados.Sum(i => i.Importe);
-                    cd.Item().ShowIf(sameForTraslados).Row(rd =>
+                    bool differsForTraslados = totalImpuestosTrasladados != _cfdi.Impuestos.Traslados.Sum(i => i.Importe);
+                    cd.Item().ShowIf(differsForTraslados).Row(rd =>
                     {
                         rd.RelativeItem(1).Text("Total Impuestos Trasladados: ").Bold();
                         rd.RelativeItem(1).AlignRight().Text($"{totalImpuestosTrasladados:#,##0.00####}  ");
@@ -446,8 +446,8 @@ internal class ContentComponent : IComponent
                             rd.RelativeItem(1).AlignRight().Text($"{sum:#,##0.00####}  ");
                         });
                     }
-                    bool sameForRetenciones = totalImpuestosRetenidos != _cfdi.Impuestos.Retenciones.Sum(i => i.Importe);
-                    cd.Item().ShowIf(sameForRetenciones).Row(rd =>
+                    bool differsForRetenciones = totalImpuestosRetenidos != _cfdi.Impuestos.Retenciones.Sum(i => i.Importe);
+                    cd.Item().ShowIf(differsForRetenciones).Row(rd =>
                     {
                         rd.RelativeItem(1).Text("Total Impuestos Retenidos: ").Bold();
                         rd.RelativeItem(1).AlignRight().Text($"{totalImpuestosRetenidos:#,##0.00####}  ");

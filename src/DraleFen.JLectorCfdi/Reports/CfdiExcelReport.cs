@@ -347,16 +347,16 @@ namespace DraleFen.JLectorCfdi.Reports
 
         private bool CanExport(string filename)
         {
-            var flag = true;
+            var canExport = true;
 
             if (string.IsNullOrEmpty(filename) || !new FileInfo(filename).FullName.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase))
             {
                 Exceptions.Add("El archivo no se puede guardar " +
                     "porque la ruta no está especificada correctamente.");
-                flag = false;
+                canExport = false;
             }
 
-            return flag;
+            return canExport;
         }
     }
 }
