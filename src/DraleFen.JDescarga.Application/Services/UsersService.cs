@@ -64,8 +64,8 @@ public static class UsersService
     {
         using var context = new JLectorCfdiContext();
         await EnsureDatabaseExists(context); // Ensure the JDownload user management database exists
-        var u = await context.JDownloadUsers.AsNoTracking().FirstOrDefaultAsync(user => user.RFC == rfc);
-        return u is null ? ("", "") : (u.RFC, u.Password);
+        var user = await context.JDownloadUsers.AsNoTracking().FirstOrDefaultAsync(user => user.RFC == rfc);
+        return user is null ? ("", "") : (user.RFC, user.Password);
     }
 
     /// <summary>
