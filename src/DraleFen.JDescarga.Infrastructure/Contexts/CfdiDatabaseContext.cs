@@ -19,16 +19,16 @@ public class CfdiDatabaseContext:DbContext
     {
         if((String.IsNullOrEmpty(DatabasePath.UserDatabaseFilename)))
         {
-            ConstructConnectionString("JUsuarioCFDI.db");
+            ConstructDatabaseFilename("JUsuarioCFDI.db");
         }
         _databaseFilename = DatabasePath.UserDatabaseFilename;
     }
     
     public CfdiDatabaseContext(JDownloadUser user)
     {
-        _databaseFilename = ConstructConnectionString(user.RFC+".db");
+        _databaseFilename = ConstructDatabaseFilename(user.RFC+".db");
     }
-    private static string ConstructConnectionString(string database)
+    private static string ConstructDatabaseFilename(string database)
     {
         string userDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) + @"\JdeJabali\JDescargaCFDI\";
         Directory.CreateDirectory(userDirectory);
