@@ -54,6 +54,16 @@ namespace DraleFen.JLectorCfdi.Pdf
         }
 
 
+        /// <summary>The name of a CFDI's PDF, without extension: RFCs, folio, total and UUID, with "_" for what a file name can't hold.</summary>
+        internal static string GetFileName(Models.Cfdi cfdi)
+        {
+            return string.Join("_", (
+                $"{cfdi.Emisor.RFC} - {cfdi.Receptor.RFC} - " +
+                $"F-{cfdi.Comprobante.Folio} - {cfdi.Comprobante.Total:#,##0.00} - " +
+                $"{cfdi.UUID.ToUpper()}").Split(System.IO.Path.GetInvalidFileNameChars()));
+        }
+
+
         public DocumentMetadata GetMetadata()
         {
             return DocumentMetadata.Default;

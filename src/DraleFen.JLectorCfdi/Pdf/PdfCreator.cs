@@ -131,10 +131,7 @@ public class PdfCreator : IPathSelectionStage, IParametersSelectionStage
         {
             token.ThrowIfCancellationRequested();
 
-            string destinationFilename = Path.Combine(_destination, string.Join("_", (
-            $"{cfdi.Emisor.RFC} - {cfdi.Receptor.RFC} - " +
-            $"F-{cfdi.Comprobante.Folio} - {cfdi.Comprobante.Total:#,##0.00} - " +
-            $"{cfdi.UUID.ToUpper()}").Split(Path.GetInvalidFileNameChars())));
+            string destinationFilename = Path.Combine(_destination, CfdiDocument.GetFileName(cfdi));
 
             var document = new CfdiDocument(cfdi);
             await Task
@@ -160,10 +157,7 @@ public class PdfCreator : IPathSelectionStage, IParametersSelectionStage
 
         var cfdi = _readCfdis[0];
 
-        string destinationFilename = Path.Combine(_destination, string.Join("_", (
-            $"{cfdi.Emisor.RFC} - {cfdi.Receptor.RFC} - " +
-            $"F-{cfdi.Comprobante.Folio} - {cfdi.Comprobante.Total:#,##0.00} - " +
-            $"{cfdi.UUID.ToUpper()}").Split(Path.GetInvalidFileNameChars())));
+        string destinationFilename = Path.Combine(_destination, CfdiDocument.GetFileName(cfdi));
 
         var document = new CfdiDocument(cfdi);
         await Task.Run(() => document.GeneratePdf($"{destinationFilename}.pdf"), token);

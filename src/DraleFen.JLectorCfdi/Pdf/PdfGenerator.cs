@@ -50,10 +50,7 @@ public class PdfGenerator(
                 await Task
                     .Run(() =>
                         new CfdiDocument(cfdi)
-                            .GeneratePdf(Path.Combine(_pdfFolder, string.Join("_", (
-                                $"{cfdi.Emisor.RFC} - {cfdi.Receptor.RFC} - " +
-                                $"F-{cfdi.Comprobante.Folio} - {cfdi.Comprobante.Total:#,##0.00} - " +
-                                $"{cfdi.UUID.ToUpper()}.pdf").Split(Path.GetInvalidFileNameChars()))))
+                            .GeneratePdf(Path.Combine(_pdfFolder, CfdiDocument.GetFileName(cfdi) + ".pdf"))
                     , c)
                     .ConfigureAwait(false);
 
